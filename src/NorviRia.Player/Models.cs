@@ -10,9 +10,9 @@ internal sealed record PlayItemDto(
     string Title,       // 剧名 / 影片名
     [property: JsonPropertyName("sub_title")] string? Subtitle,    // 集名
     string? Image,
-    long? Start,
-    long? End,
-    int? Num
+    long? Start = null,
+    long? End = null,
+    int? Num = null
 );
 
 // 音频 / 字幕轨

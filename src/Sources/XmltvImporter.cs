@@ -3,7 +3,7 @@ using System.IO.Compression;
 using System.Xml;
 using Microsoft.Data.Sqlite;
 using NorviRia.Data;
-using static NorviRia.Data.Sql;
+using static NorviRia.Data.SqlCalls;
 
 namespace NorviRia.Sources;
 

@@ -1,21 +1,5 @@
 namespace NorviRia.Data;
 
-internal record struct PageDto<T>(int Total, List<T> Items);
-internal record struct GroupDto(string Id, string Name, int Count, bool Hidden = false, string? Extra = null);
-internal record struct ChannelDto(long Id, int Num, string Name, string? Logo, int Catchup, bool Fav, bool Epg, long? Group);
-internal record ProgramDto(long S, long T, string Title, string? Sub, string? D = null, string? Cat = null, string? Ep = null);
-internal record struct NowNextDto(long Id, ProgramDto? Now, ProgramDto? Next);
-
-/// <summary>A programme found by name across the whole guide, not just one channel's.</summary>
-internal record struct ProgramHitDto(long Id, string Name, string? Logo, int Catchup, long S, long T, string Title, string? Sub);
-
-internal record struct PosterDto(long Id, string Name, string? Poster, double? Rating, int? Year, bool Fav, double Progress, long? Added);
-
-internal record struct ContinueDto(string Kind, long Id, string? Episode, string Name, string? Ep, string? Image, double Position, double Duration, long WatchedAt);
-
-/// <summary>A reminder for one programme on one channel.</summary>
-internal record struct ReminderDto(long Id, long S, long T, string Title, string Name, string? Logo);
-
 internal sealed record SettingsDto(
     [property: System.Text.Json.Serialization.JsonPropertyName("hiddenGroups")] List<sbyte> HiddenGroups,
     [property: System.Text.Json.Serialization.JsonPropertyName("hiddenTypes")] List<sbyte> HiddenTypes,

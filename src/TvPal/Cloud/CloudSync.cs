@@ -8,7 +8,7 @@ using Microsoft.Data.Sqlite;
 using NorviRia.Api;
 using NorviRia.Data;
 using NorviRia.Sources;
-using static NorviRia.Data.Sql;
+using static NorviRia.Data.SqlCalls;
 
 namespace NorviRia.Cloud;
 
@@ -1026,4 +1026,8 @@ internal sealed partial class CloudSync : IDisposable
         _tick?.Dispose();
         lock (_lock) _soon?.Dispose();
     }
+
+    // SKELETON - being written (issue 6).
+    public Task SignInAsync(NorviRia.Api.CloudInput input, CancellationToken ct) => throw new NotImplementedException();
+    Task SyncCoreAsync(bool first, CancellationToken ct) => throw new NotImplementedException();
 }

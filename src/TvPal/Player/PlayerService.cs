@@ -283,7 +283,7 @@ internal sealed partial class PlayerService : IDisposable
             _s.Error = _s.Message = null;
             _dirty = true;
         }
-        _ = _mpv?.CommandAsync("stop");
+        _mpv?.CommandAsync("stop");
     }
 
     public void Pause(bool? value)

@@ -317,3 +317,15 @@ internal static class Sql
     public static string LikePattern(string q) =>
         "%" + q.Trim().Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
 }
+
+/// <summary>The same helpers as plain static calls, for files that import them with <c>using static</c> (which brings extension methods in only in extension form).</summary>
+internal static class SqlCalls
+{
+    public static SqliteCommand Cmd(SqliteConnection c, string sql, params (string P, object? V)[] ps) => c.Cmd(sql, ps);
+    public static int Exec(SqliteConnection c, string sql, params (string P, object? V)[] ps) => c.Exec(sql, ps);
+    public static T? Scalar<T>(SqliteConnection c, string sql, params (string P, object? V)[] ps) => c.Scalar<T>(sql, ps);
+    public static List<T> Query<T>(SqliteConnection c, string sql, Func<SqliteDataReader, T> map, params (string P, object? V)[] ps) => c.Query(sql, map, ps);
+    public static string? S(SqliteDataReader r, int i) => r.S(i);
+    public static long L(SqliteDataReader r, int i) => r.L(i);
+    public static double D(SqliteDataReader r, int i) => r.D(i);
+}
