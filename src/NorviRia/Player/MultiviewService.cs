@@ -318,4 +318,34 @@ internal sealed class MultiviewService : IDisposable
         public long ReadySince = -1;
         public double Delay;
     }
+
+    /// <summary>Starts multiview or changes its tiles: up to Max live channels (null leaves a tile empty) and the focus. The main player stops meanwhile; a tile already on its channel keeps playing.</summary>
+    public async Task<MultiviewDto> SetAsync(MultiviewSetInput input, CancellationToken ct)
+    {
+        var ids = (input.Channels ?? []).Take(Max).ToList();
+        var ctxs = new PlayerService.Context?[ids.Count];
+        for (int i = 0; i < ids.Count; i++)
+        {
+            if (ids[i] is not { } id) continue;
+            if (_catalog.IsLockedAdult("live", id)) throw new SourceException("Adult content is locked. Turn on Show adult content in Settings.");
+            ctxs[i] = await _player.ResolveAsync(new PlayRequest { Kind = "live", Id = id }, ct);
+        }
+        await _ops.WaitAsync(ct);
+        try
+        {
+            _player.Stop();
+            lock (_gate) { _active = true; _count = ids.Count; _focus = Math.Clamp(input.Focus, 0, Math.Max(0, _count - 1)); _dirty = true; }
+            foreach (var t in _tiles)
+            {
+                var ctx = t.Index < ids.Count ? ctxs[t.Index] : null;
+                if (ctx is null) { await ClearAsync(t); continue; }
+                if (t.ChannelId == ids[t.Index] && t.Mpv is not null) continue;
+                lock (_gate) t.ChannelId = ids[t.Index];
+                await StartAsync(t, ctx, _catalog.AudioDelay(PlayerService.DelayKey(ctx)));
+            }
+            foreach (var t in _tiles) PlacePanel(t);
+            RouteAudio(); return Snapshot();
+        }
+        finally { _ops.Release(); }
+    }
 }

@@ -20,4 +20,12 @@ internal sealed class SourceManager
     public long AddFromCloud(CloudLogin login) => throw new NotImplementedException();
     public void UpdateFromCloud(long id, CloudLogin login) => throw new NotImplementedException();
     public Task<(SourceInput Input, AccountInfo? Account)> TestAsync(SourceInput input, CancellationToken ct) => throw new NotImplementedException();
+    public IEnumerable<object> Playlists() => throw new NotImplementedException();
+    public Task<long> AddAsync(SourceInput input, CancellationToken ct) => throw new NotImplementedException();
+    public Task UpdateAsync(long id, SourceInput input, CancellationToken ct) => throw new NotImplementedException();
+    public void Refresh(long id) => throw new NotImplementedException();
+    public RefreshState RefreshState => throw new NotImplementedException();
+    public void SetActive(long? id) => throw new NotImplementedException();
+    public void Start() { }
+    public void Dispose() { }
 }

@@ -1027,7 +1027,131 @@ internal sealed partial class CloudSync : IDisposable
         lock (_lock) _soon?.Dispose();
     }
 
-    // SKELETON - being written (issue 6).
-    public Task SignInAsync(NorviRia.Api.CloudInput input, CancellationToken ct) => throw new NotImplementedException();
-    Task SyncCoreAsync(bool first, CancellationToken ct) => throw new NotImplementedException();
+    // --- Signing in --------------------------------------------------------------
+
+    /// <summary>
+    /// Signs in (or creates the account first) and syncs for the first time. A cloud copy this
+    /// password can't open is started over from this PC with <c>Fresh</c>.
+    /// </summary>
+    public async Task SignInAsync(NorviRia.Api.CloudInput input, CancellationToken ct)
+    {
+        if (_config == null) throw new SourceException(NotSetUp);
+        var create = input.Create == true;
+        var email = input.Email?.Trim() ?? "";
+        var password = input.Password ?? "";
+        await _gate.WaitAsync(ct);
+        try
+        {
+            Session session;
+            Row? row;
+            try
+            {
+                var (status, answer) = await SendAsync(HttpMethod.Post,
+                    create ? "/auth/v1/signup" : "/auth/v1/token?grant_type=password",
+                    new JsonObject { ["email"] = email, ["password"] = password }, null, ct);
+                if (status >= 400) throw new SourceException(AuthError(status, answer, create));
+                session = ParseSession(answer, email);
+                row = await GetRowAsync(session.Access, ct);
+            }
+            catch (OfflineException ex) { throw new SourceException(ex.Message); }
+
+            byte[] key;
+            var fresh = false;
+            if (row == null) key = RandomNumberGenerator.GetBytes(32);
+            else
+            {
+                try { key = OpenKey(row.Kdf, password); }
+                catch (Exception ex) when (ex is CryptographicException or FormatException)
+                {
+                    if (input.Fresh != true)
+                        throw new SourceException("This password doesn't open your TvPal data: it was saved with an earlier one. Sign in with that, or start fresh from this PC.");
+                    key = RandomNumberGenerator.GetBytes(32);
+                    fresh = true;
+                }
+            }
+
+            var account = new Account
+            {
+                Email = session.Email,
+                UserId = session.UserId,
+                Refresh = session.Refresh,
+                DataKey = key,
+                Kdf = row == null || fresh ? NewKdf(password, key) : row.Kdf,
+            };
+            lock (_lock)
+            {
+                _account = account;
+                _access = session.Access;
+                _accessUntil = session.Until;
+                _status = "idle";
+                _error = null;
+                _localHash = null;
+            }
+            SaveAccount(account);
+            SaveBase(null);
+            Log.Info("Signed in to the TvPal cloud (" + account.Email + ")");
+
+            // Starting over: this PC's copy replaces the one nobody can open any more.
+            if (fresh && await SaveAsync(row!.Rev, account.Kdf, Convert.ToBase64String(Seal(key, Encoding.UTF8.GetBytes(Snapshot(out _).ToJsonString()), DataAad)), ct) == null)
+                throw new SourceException("Another device saved just now. Try again.");
+
+            try { await SyncCoreAsync(true, ct); }
+            catch (Exception ex) when (ex is not OperationCanceledException) { Fail(ex); }
+            AccountChanged?.Invoke();
+        }
+        finally
+        {
+            _gate.Release();
+            _hub.Publish("cloud", State());
+        }
+    }
+
+    /// <summary>
+    /// One sync: the cloud copy and this PC's merged against the last synced copy, the result
+    /// applied here and saved, from the start again when another PC saved in between.
+    /// The caller holds <see cref="_gate"/>.
+    /// </summary>
+    async Task SyncCoreAsync(bool first, CancellationToken ct)
+    {
+        Account account;
+        lock (_lock) account = _account ?? throw new SignInNeededException("Signed out.");
+        SetStatus("syncing", null);
+        while (true)
+        {
+            var row = await GetRowAsync(null, ct);
+            var cloud = EmptyDoc();
+            if (row != null)
+            {
+                byte[] plain;
+                try { plain = Open(account.DataKey, Convert.FromBase64String(row.Data), DataAad); }
+                catch (Exception ex) when (ex is CryptographicException or FormatException)
+                {
+                    throw new SignInNeededException("Your TvPal data was started over on another device. Sign in again to keep this PC in step.");
+                }
+                cloud = JsonNode.Parse(plain) as JsonObject ?? throw new SourceException("The TvPal cloud copy is damaged.");
+            }
+
+            var local = Snapshot(out var ids);
+            var merged = Merge(first ? EmptyDoc() : LoadBase() ?? EmptyDoc(), local, cloud, first);
+            Apply(local, merged, ids);
+
+            // The row keeps its own key wrapping (a new password or an admin's copy set elsewhere).
+            var kdf = row?.Kdf ?? account.Kdf;
+            var rev = row != null && Eq(merged, cloud) ? row.Rev
+                : await SaveAsync(row?.Rev ?? 0, kdf, Convert.ToBase64String(Seal(account.DataKey, Encoding.UTF8.GetBytes(merged.ToJsonString()), DataAad)), ct);
+            if (rev == null) continue;
+
+            SaveBase(merged);
+            lock (_lock)
+            {
+                account.Kdf = kdf;
+                account.Rev = rev.Value;
+                account.LastSync = Now;
+            }
+            SaveAccount(account);
+            _localHash = Hash(Snapshot(out _));
+            SetStatus("idle", null);
+            return;
+        }
+    }
 }

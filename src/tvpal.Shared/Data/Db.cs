@@ -220,6 +220,13 @@ internal sealed class Db
             c.Exec("PRAGMA user_version = 4;");
             tx.Commit();
         }
+        if (version < 5)
+        {
+            using SqlTx tx = new(c);
+            c.Exec("CREATE TABLE IF NOT EXISTS recordings (id INTEGER PRIMARY KEY AUTOINCREMENT, channel_id INTEGER NOT NULL, title TEXT NOT NULL, channel TEXT NOT NULL, logo TEXT, start INTEGER NOT NULL, stop INTEGER NOT NULL, file TEXT, state TEXT NOT NULL);");
+            c.Exec("PRAGMA user_version = 5;");
+            tx.Commit();
+        }
     }
 }
 
