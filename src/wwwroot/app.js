@@ -40,7 +40,7 @@ function say(text) {
 const act = (fn) => () => { say(''); Promise.resolve().then(fn).catch((e) => say(e.message)); };
 const play = (req) => act(() => api('/api/player/play', 'POST', req));
 const clock = (s) => { s = Math.floor(s); const m = Math.floor(s / 60); return `${Math.floor(m / 60) ? Math.floor(m / 60) + ':' : ''}${String(m % 60).padStart(2, '0')}:${String(s % 60).padStart(2, '0')}`; };
-const hm = (t) => new Date(t * 1000).toLocaleTimeString([], { hour: '2-digit', minute: '2-digit' });
+const hm = (t) => new Date(t * 1000).toLocaleTimeString([], { hour: '2-digit', minute: '2-digit', hour12: !settings.clock24h });
 
 /// Marks the button whose data-id is `id` among the buttons of `box`.
 function mark(box, id) {
@@ -178,7 +178,8 @@ async function playlists() {
     const sources = await api('/api/sources');
     list.replaceChildren(...sources.map((s) => h('div', { class: 'row' },
       h('b', null, s.name), h('span', { class: 'dim' }, s.kind),
-      h('span', { style: 'flex:1' }, [s.status, s.statusMessage].filter(Boolean).join(': ')),
+      h('span', { style: 'flex:1' }, [s.status, s.statusMessage].filter(Boolean).join(': '),
+        s.counts ? h('small', null, ` · ${s.counts.live} channels, ${s.counts.vod} movies, ${s.counts.series} series`) : null),
       h('button', { onclick: act(() => api(`/api/sources/${s.id}/refresh`, 'POST')) }, 'Refresh'),
       h('button', { onclick: act(async () => { if (confirm(`Delete ${s.name}?`)) { await api('/api/sources/' + s.id, 'DELETE'); await load(); } }) }, 'Delete'))));
     if (!sources.length) list.append(h('p', { class: 'dim' }, 'No playlists yet.'));

@@ -905,7 +905,7 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
                 ["preset"] = Str(preset?["name"]),
             }, ct);
             if (Num(answer["rev"]) is null) throw new SourceException("One of their devices saved just now. Try again.");
-            await CallAsync("password", new JsonObject { ["id"] = id, ["password"] = input.Password, ["kdf"] = kdf }, ct);
+            await CallAsync("password", new JsonObject { ["id"] = id, ["password"] = input.Password, ["kdf"] = kdf.DeepClone() }, ct);
             Log.Info("Set up " + Str(opened.Info["email"]) + " again");
             return new { ok = true };
         }

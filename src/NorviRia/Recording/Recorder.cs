@@ -262,9 +262,10 @@ internal sealed class Recorder : IDisposable
         }
         else
         {
-            var d = Drives().FirstOrDefault(d => d.Name == input.Id) ?? throw new KeyNotFoundException("Volume not found.");
+            var drives = Drives();
+            var d = drives.FirstOrDefault(d => d.Name == input.Id) ?? throw new KeyNotFoundException("Volume not found.");
             var data = Path.Combine(Path.GetFullPath(_dataDir), "Recordings");
-            folder = Holds(d, data) && Drives().Where(x => Holds(x, data)).MaxBy(x => x.Name.Length) == d
+            folder = drives.Where(x => Holds(x, data)).MaxBy(x => x.Name.Length) == d
                 ? data : Path.Combine(d.RootDirectory.FullName, "TvPal Recordings");
         }
         if (folder is null)

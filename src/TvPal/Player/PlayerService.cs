@@ -1268,5 +1268,6 @@ internal sealed partial class PlayerService : IDisposable
         {
         }
         _flush.Dispose();
+        _mpv?.Dispose();
     }
 }
