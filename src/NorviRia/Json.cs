@@ -16,11 +16,13 @@ internal static class Json
     public static JsonElement? Prop(this JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) ? v : null;
 
-    /// <summary>A string or number property as text.</summary>
+    /// <summary>A string, number or flag property as text (a flag as "1" or "0", the way panels send them).</summary>
     public static string? Str(JsonElement e, string name) => Prop(e, name) switch
     {
         { ValueKind: JsonValueKind.String } v => v.GetString(),
         { ValueKind: JsonValueKind.Number } v => v.GetRawText(),
+        { ValueKind: JsonValueKind.True } => "1",
+        { ValueKind: JsonValueKind.False } => "0",
         _ => null,
     };
 

@@ -7,7 +7,7 @@ const detailBox = document.getElementById('detail');
 let settings = {};
 let screen = '';
 
-/// Makes an element: props starting with "on" are listeners, the rest attributes; children are nodes or text.
+// Makes an element: props starting with "on" are listeners, the rest attributes; children are nodes or text.
 function h(tag, props, ...kids) {
   const e = document.createElement(tag);
   for (const [k, v] of Object.entries(props || {})) {
@@ -18,7 +18,7 @@ function h(tag, props, ...kids) {
   return e;
 }
 
-/// Calls the API with the token; a non-2xx answer throws its `{error}` sentence.
+// Calls the API with the token; a non-2xx answer throws its `{error}` sentence.
 async function api(path, method = 'GET', body) {
   const headers = { Authorization: 'Bearer ' + token };
   if (body !== undefined) headers['Content-Type'] = 'application/json';
@@ -36,18 +36,18 @@ function say(text) {
   msg.hidden = !text;
 }
 
-/// A click handler that runs the call and shows its error, if any.
+// A click handler that runs the call and shows its error, if any.
 const act = (fn) => () => { say(''); Promise.resolve().then(fn).catch((e) => say(e.message)); };
 const play = (req) => act(() => api('/api/player/play', 'POST', req));
 const clock = (s) => { s = Math.floor(s); const m = Math.floor(s / 60); return `${Math.floor(m / 60) ? Math.floor(m / 60) + ':' : ''}${String(m % 60).padStart(2, '0')}:${String(s % 60).padStart(2, '0')}`; };
 const hm = (t) => new Date(t * 1000).toLocaleTimeString([], { hour: '2-digit', minute: '2-digit', hour12: !settings.clock24h });
 
-/// Marks the button whose data-id is `id` among the buttons of `box`.
+// Marks the button whose data-id is `id` among the buttons of `box`.
 function mark(box, id) {
   for (const b of box.querySelectorAll('button')) b.classList.toggle('on', b.dataset.id === id);
 }
 
-/// A column of group buttons; `open(id)` fills the other side.
+// A column of group buttons; `open(id)` fills the other side.
 function groupList(groups, open) {
   return h('div', { class: 'side' }, groups.map((g) =>
     h('button', { 'data-id': g.id, onclick: act(() => open(g.id)) },
@@ -72,7 +72,7 @@ async function home() {
       c.kind === 'series' ? act(() => detail('series', c.id)) : play({ kind: c.kind, id: c.id, episodeId: c.episodeId })))));
 }
 
-/// Guide and Live TV: groups, and each group's channels with what is on now and next.
+// Guide and Live TV: groups, and each group's channels with what is on now and next.
 async function live() {
   const groups = await api('/api/live/groups');
   const list = h('div', { class: 'list' });
@@ -103,7 +103,7 @@ async function live() {
   await open(groups.some((g) => g.id === settings.liveGroup) ? settings.liveGroup : 'all');
 }
 
-/// Movies or series (`kind` movie or series) into `box`: groups and posters; a poster opens its detail.
+// Movies or series (`kind` movie or series) into `box`: groups and posters; a poster opens its detail.
 async function vod(kind, box) {
   const groups = await api(`/api/vod/${kind}/groups`);
   const grid = h('div', { class: 'grid' });
@@ -119,11 +119,11 @@ async function vod(kind, box) {
   await open('all');
 }
 
-/// A movie or a series with its seasons and episodes, over the screen.
+// A movie or a series with its seasons and episodes, over the screen.
 async function detail(kind, id) {
   const d = await api(kind === 'movie' ? '/api/movies/' + id : '/api/series/' + id);
   const facts = [d.year, d.genre, d.rating ? '★ ' + d.rating : null, d.durationSecs ? Math.round(d.durationSecs / 60) + ' min' : null, d.category];
-  detailBox.replaceChildren(
+  detailBox.replaceChildren(h('div', null,
     h('button', { class: 'close', onclick: () => { detailBox.hidden = true; } }, 'Close'),
     d.poster ? h('img', { src: d.poster, alt: '' }) : null,
     h('h2', null, d.name),
@@ -134,11 +134,11 @@ async function detail(kind, id) {
     (d.seasons || []).map((s) => h('section', null, h('h3', null, s.name), s.episodes.map((e) =>
       h('div', { class: 'row', onclick: play({ kind: 'episode', id, episodeId: e.id }) },
         h('span', { class: 'num' }, String(e.n)), h('b', null, e.title),
-        e.duration > 0 ? h('small', null, `${Math.round(100 * e.position / e.duration)}% watched`) : null)))));
+        e.duration > 0 ? h('small', null, `${Math.round(100 * e.position / e.duration)}% watched`) : null))))));
   detailBox.hidden = false;
 }
 
-/// The video screen: movies and TV shows as two tabs.
+// The video screen: movies and TV shows as two tabs.
 async function video() {
   const box = h('div');
   const tabs = h('div', { class: 'tabs' });
@@ -154,7 +154,7 @@ function refreshText(r) {
   return r.busy ? `Refreshing ${r.sourceName || ''}: ${r.phase || ''} ${r.message || ''}${r.queued ? ` (${r.queued} waiting)` : ''}` : r.message || '';
 }
 
-/// The playlists: add an M3U, Xtream or Stalker playlist, refresh or delete one.
+// The playlists: add an M3U, Xtream or Stalker playlist, refresh or delete one.
 async function playlists() {
   const list = h('div');
   const field = (name, label, type = 'text') => h('input', { name, placeholder: label, type });

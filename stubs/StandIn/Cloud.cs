@@ -41,6 +41,7 @@ public static class Cloud
                 }
                 if (grant_type == "refresh_token")
                 {
+                    // The old refresh token stays good, so two renewals at once both succeed.
                     if (!state.Refresh.TryGetValue(Text(b, "refresh_token"), out var id) || !state.Users.TryGetValue(id, out var user))
                         return Error(400, "refresh_token_not_found", "Invalid Refresh Token: Refresh Token Not Found");
                     return Results.Json(state.Session(user));

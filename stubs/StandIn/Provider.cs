@@ -28,7 +28,7 @@ public static class Provider
                      List<Movie> Movies, List<Series> Series);
 
     const int Slot = 1800;          // one programme, in seconds
-    const int SampleSecs = 8;       // the length of media/sample.ts
+    const int SampleSecs = 60;      // the length of media/sample.ts
     const int PageSize = 5;         // items per portal list page, so the catalogue spans pages as a real portal's does
 
     static readonly CultureInfo CI = CultureInfo.InvariantCulture;

@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Text.Json;
 
 namespace NorviRia.Tests;
@@ -86,5 +87,21 @@ public sealed class CloudTests(Stack stack)
         var wrong = await Assert.ThrowsAsync<ApiException>(() => pc.Post("/api/cloud/signin", new { email, password = "wrong horse" }));
         Assert.Equal("Wrong email or password.", wrong.Error);
         Assert.False((await pc.Get("/api/cloud")).GetProperty("signedIn").GetBoolean());
+
+        // A cloud copy this password can't open (its key sealed with another one): a sentence,
+        // unless the sign-in starts it over from this PC.
+        using var cloud = new HttpClient { BaseAddress = new Uri(stack.StandIn), DefaultRequestHeaders = { { "apikey", global::StandIn.CloudState.Key } } };
+        var other = NewEmail();
+        var session = await (await cloud.PostAsJsonAsync("/auth/v1/signup", new { email = other, password = "correct horse" })).Content.ReadFromJsonAsync<JsonElement>();
+        cloud.DefaultRequestHeaders.Authorization = new("Bearer", session.GetProperty("access_token").GetString());
+        var junk = Convert.ToBase64String(new byte[60]);
+        await cloud.PostAsJsonAsync("/rest/v1/rpc/playpal_save", new { expected_rev = 0, new_kdf = new { v = 1, iter = 210000, salt = junk, key = junk }, new_data = junk });
+        var locked = await Assert.ThrowsAsync<ApiException>(() => pc.Post("/api/cloud/signin", new { email = other, password = "correct horse" }));
+        Assert.StartsWith("This password doesn't open your TvPal data", locked.Error);
+        var state = await pc.Post("/api/cloud/signin", new { email = other, password = "correct horse", fresh = true });
+        Assert.Equal("idle", state.GetProperty("status").GetString());
+        var row = await cloud.GetFromJsonAsync<JsonElement>("/rest/v1/playpal_sync?select=rev,kdf");
+        Assert.Equal(2, row[0].GetProperty("rev").GetInt64());
+        Assert.NotEqual(junk, row[0].GetProperty("kdf").GetProperty("salt").GetString());
     }
 }

@@ -123,6 +123,7 @@ public sealed class SourcesTests(Stack stack)
         File.WriteAllText(file, M3u("One", "Two", "Show S01E01"));
         var id = At(await pc.Post("/api/sources", new { kind = "m3u", url = file }), "id");
         await Idle(pc);
+        Assert.Equal("list", Name(await Source(pc, id)));
         var before = (await Channels(pc)).ToDictionary(Name, Id);
         var show = Id(Items((await pc.Get("/api/vod/series?group=all")).GetProperty("items")).Single());
 

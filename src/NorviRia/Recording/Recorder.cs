@@ -1,3 +1,4 @@
+using System.Globalization;
 using NorviRia.Data;
 using NorviRia.Player;
 using NorviRia.Sources;
@@ -39,10 +40,9 @@ internal sealed class Recorder : IDisposable
         player.RecordingFile = id =>
         {
             using var c = _db.Open();
-            return c.Query("SELECT title, channel, logo, file FROM recordings WHERE id = $id AND file IS NOT NULL",
-                    r => (r.S(0), r.S(1), r.S(2), r.S(3)), ("$id", id))
-                .Where(x => File.Exists(x.Item4)).Cast<(string, string, string, string)?>().FirstOrDefault()
-                ?? throw new KeyNotFoundException("Recording not found.");
+            var row = c.Query("SELECT title, channel, logo, file FROM recordings WHERE id = $id",
+                r => (r.S(0), r.S(1), r.S(2), r.S(3)), ("$id", id)).FirstOrDefault();
+            return row.Item4 is { } file && File.Exists(file) ? row : throw new KeyNotFoundException("Recording not found.");
         };
     }
 
@@ -112,7 +112,7 @@ internal sealed class Recorder : IDisposable
         {
             throw new KeyNotFoundException("Recording not found.");
         }
-        c.Exec("DELETE FROM history WHERE kind = 'recording' AND ext_id = $e", ("$e", id.ToString()));
+        c.Exec("DELETE FROM history WHERE kind = 'recording' AND ext_id = $e", ("$e", id.ToString(CultureInfo.InvariantCulture)));
         if (file is not null && File.Exists(file))
         {
             File.Delete(file);
@@ -154,7 +154,16 @@ internal sealed class Recorder : IDisposable
                 return;
             }
             var folder = Folder();
-            Directory.CreateDirectory(folder);
+            try
+            {
+                Directory.CreateDirectory(folder);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                Log.Warn($"Recording {row.Title} failed: {ex.Message}");
+                c.Exec("UPDATE recordings SET state = 'failed' WHERE id = $id", ("$id", id));
+                return;
+            }
             var file = row.File ?? Path.Combine(folder, $"{id} {string.Join("_", row.Title.Split(Path.GetInvalidFileNameChars()))}.ts");
             c.Exec("UPDATE recordings SET state = 'recording', file = $f WHERE id = $id", ("$f", file), ("$id", id));
             var cts = new CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(0, row.Stop - Now)));
@@ -163,8 +172,8 @@ internal sealed class Recorder : IDisposable
     }
 
     /// <summary>
-    /// Copies the stream until the end time. A stream that ends or breaks before then is fetched again and appended,
-    /// a Stalker link renewed first.
+    /// Copies the stream until the end time. A stream that ends or breaks before then is fetched again after a pause
+    /// (longer after each failure) and appended.
     /// </summary>
     private async Task RecordAsync(long id, long channelId, string title, string file, PlayerService.Context? ctx,
         CancellationToken ct)
@@ -177,10 +186,20 @@ internal sealed class Recorder : IDisposable
             var (ua, referrer) = PlayerService.Headers(ch.Headers);
             ua ??= _sources.Get(ch.SourceId) is { } src ? _sources.UserAgentFor(src) : _settings.Current.EffectiveUserAgent;
             await using var output = new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.Read);
-            for (var failures = 0; !ct.IsCancellationRequested; await Task.Delay(TimeSpan.FromSeconds(Math.Min(1 + failures * 1.5, 8)), ct))
+            var failures = 0;
+            for (var pass = 0; !ct.IsCancellationRequested; pass++)
             {
+                if (pass > 0)
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(Math.Min(1 + failures * 1.5, 8)), ct);
+                }
                 try
                 {
+                    // A Stalker link may serve only once, so every fetch after the first asks for a fresh one.
+                    if (pass > 0 && ctx.Renew is { } renew)
+                    {
+                        ctx.Url = await renew(ct);
+                    }
                     using var req = new HttpRequestMessage(HttpMethod.Get, ctx.Url);
                     req.Headers.TryAddWithoutValidation("User-Agent", ua);
                     if (referrer is not null)
@@ -192,14 +211,11 @@ internal sealed class Recorder : IDisposable
                     await (await res.Content.ReadAsStreamAsync(ct)).CopyToAsync(output, ct);
                     failures = 0;
                 }
-                catch (Exception ex) when (ex is HttpRequestException or IOException && !ct.IsCancellationRequested)
+                catch (Exception ex) when (ex is HttpRequestException or IOException or SourceException or TaskCanceledException
+                                               && !ct.IsCancellationRequested)
                 {
                     failures++;
                     Log.Warn($"Recording {title}: {ex.Message}");
-                    if (ctx.Renew is { } renew)
-                    {
-                        ctx.Url = await renew(ct);
-                    }
                 }
             }
         }
@@ -237,13 +253,15 @@ internal sealed class Recorder : IDisposable
         .Where(d => d.IsReady && d.DriveType is DriveType.Fixed or DriveType.Removable or DriveType.Network).ToList();
 
     private static bool Holds(DriveInfo d, string folder) =>
-        Path.Join(folder, "").StartsWith(Path.Join(d.RootDirectory.FullName, ""), StringComparison.OrdinalIgnoreCase);
+        Dir(folder).StartsWith(Dir(d.Name), StringComparison.OrdinalIgnoreCase);
+
+    private static string Dir(string path) => Path.EndsInDirectorySeparator(path) ? path : path + Path.DirectorySeparatorChar;
 
     public RecordingStorageDto Storage()
     {
         var folder = Folder();
         var drives = Drives();
-        var current = drives.Where(d => Holds(d, folder)).MaxBy(d => d.RootDirectory.FullName.Length);
+        var current = drives.Where(d => Holds(d, folder)).MaxBy(d => d.Name.Length);
         return new RecordingStorageDto(folder, current?.AvailableFreeSpace ?? 0, current?.TotalSize ?? 0, PickFolder != null,
             drives.Select(d => new RecordingVolumeDto(d.Name, d.VolumeLabel is { Length: > 0 } l && l != d.Name ? $"{l} ({d.Name})" : d.Name,
                 d.AvailableFreeSpace, d.TotalSize, d == current)).ToList());
@@ -266,7 +284,7 @@ internal sealed class Recorder : IDisposable
             var d = drives.FirstOrDefault(d => d.Name == input.Id) ?? throw new KeyNotFoundException("Volume not found.");
             var data = Path.Combine(Path.GetFullPath(_dataDir), "Recordings");
             folder = drives.Where(x => Holds(x, data)).MaxBy(x => x.Name.Length) == d
-                ? data : Path.Combine(d.RootDirectory.FullName, "TvPal Recordings");
+                ? data : Path.Combine(d.Name, "TvPal Recordings");
         }
         if (folder is null)
         {

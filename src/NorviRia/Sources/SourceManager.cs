@@ -226,7 +226,8 @@ internal sealed partial class SourceManager : IDisposable
             }
         }
         catch (HttpRequestException e) { throw new SourceException("Could not reach the server: " + e.Message); }
-        input.Name = Json.Clean(input.Name) ?? (Uri.TryCreate(input.Url, UriKind.Absolute, out var u) ? u.Host : Path.GetFileNameWithoutExtension(input.Url));
+        input.Name = Json.Clean(input.Name) ?? Json.Clean(Uri.TryCreate(input.Url, UriKind.Absolute, out var u) ? u.Host : null)
+                     ?? Path.GetFileNameWithoutExtension(input.Url);
         return (input, account);
     }
 
@@ -324,7 +325,7 @@ internal sealed partial class SourceManager : IDisposable
             }
             catch (Exception e) when (!ct.IsCancellationRequested)
             {
-                if (e is not SourceException) Log.Warn($"Loading {src.Name} failed: {e}");
+                if (e is not SourceException) Log.Warn($"Loading {src.Name} failed: {e.Message}");
                 failed = e is SourceException ? e.Message : "Could not load the playlist: " + e.Message;
                 using var c = _db.Open();
                 c.Exec("UPDATE sources SET refreshed_at = $now, status = 'error', status_message = $m WHERE id = $s",
