@@ -51,10 +51,10 @@ public sealed class RecordingTests(Stack stack)
         await PlayerAsync(pc, s => s.GetProperty("position").GetDouble() >= 40);
         await pc.Post("/api/player/stop");
 
-        // Played again, it starts a few seconds before where it was stopped.
+        // Played again, it starts near where it was stopped (a few seconds back, then the next keyframe).
         await pc.Post("/api/player/play", new { kind = "recording", id });
         var s = await PlayerAsync(pc, s => s.GetProperty("status").GetString() == "playing" && s.GetProperty("position").GetDouble() > 0);
-        Assert.InRange(s.GetProperty("position").GetDouble(), 34, 40);
+        Assert.InRange(s.GetProperty("position").GetDouble(), 30, 45);
     }
 
     [Fact]
