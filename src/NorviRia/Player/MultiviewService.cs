@@ -327,7 +327,7 @@ internal sealed class MultiviewService : IDisposable
         for (int i = 0; i < ids.Count; i++)
         {
             if (ids[i] is not { } id) continue;
-            if (_catalog.IsLockedAdult("live", id)) throw new SourceException("Adult content is locked. Turn on Show adult content in Settings.");
+            _player.CheckAdult("live", id);
             ctxs[i] = await _player.ResolveAsync(new PlayRequest { Kind = "live", Id = id }, ct);
         }
         await _ops.WaitAsync(ct);

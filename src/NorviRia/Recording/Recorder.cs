@@ -68,10 +68,7 @@ internal sealed class Recorder : IDisposable
     public async Task<object> AddAsync(RecordingInput input, CancellationToken ct)
     {
         var ch = _catalog.Channel(input.ChannelId) ?? throw new KeyNotFoundException("Channel not found.");
-        if (_catalog.IsLockedAdult("live", ch.Id))
-        {
-            throw new SourceException("Adult content is locked. Turn on Show adult content in Settings.");
-        }
+        _player.CheckAdult("live", ch.Id);
         var start = Math.Max(input.Start ?? Now, Now);
         if (input.End <= start)
         {

@@ -181,10 +181,7 @@ internal sealed partial class PlayerService : IDisposable
     /// </summary>
     public async Task<PlayItemDto> PlayAsync(PlayRequest req, CancellationToken ct)
     {
-        if (_catalog.IsLockedAdult(req.Kind, req.Id))
-        {
-            throw new SourceException("Adult content is locked. Turn on Show adult content in Settings.");
-        }
+        CheckAdult(req.Kind, req.Id);
         if (_mpv is not { } mpv)
         {
             throw new SourceException("Playback is not available in this mode.");
@@ -978,6 +975,15 @@ internal sealed partial class PlayerService : IDisposable
         public bool IsLive;
         /// <summary>Fetches a fresh provider link when mpv has to reconnect; null where the link does not expire.</summary>
         public Func<CancellationToken, Task<string>>? Renew;
+    }
+
+    /// <summary>Refuses an item of an adult group while adult content is locked: playing it, in multiview or recorded.</summary>
+    internal void CheckAdult(string kind, long id)
+    {
+        if (_catalog.IsLockedAdult(kind, id))
+        {
+            throw new SourceException("Adult content is locked. Turn on Show adult content in Settings.");
+        }
     }
 
     internal async Task<Context> ResolveAsync(PlayRequest req, CancellationToken ct)
