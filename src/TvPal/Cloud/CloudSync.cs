@@ -1092,7 +1092,7 @@ internal sealed partial class CloudSync : IDisposable
             Log.Info("Signed in to the TvPal cloud (" + account.Email + ")");
 
             // Starting over: this PC's copy replaces the one nobody can open any more.
-            if (fresh && await SaveAsync(row!.Rev, account.Kdf, Convert.ToBase64String(Seal(key, Encoding.UTF8.GetBytes(Snapshot(out _).ToJsonString()), DataAad)), ct) == null)
+            if (fresh && await SaveAsync(row!.Rev, account.Kdf, SealData(key, Snapshot(out _)), ct) == null)
                 throw new SourceException("Another device saved just now. Try again.");
 
             try { await SyncCoreAsync(true, ct); }
@@ -1105,6 +1105,10 @@ internal sealed partial class CloudSync : IDisposable
             _hub.Publish("cloud", State());
         }
     }
+
+    /// <summary>A profile document sealed with the data key, as the row stores it.</summary>
+    static string SealData(byte[] key, JsonObject doc) =>
+        Convert.ToBase64String(Seal(key, Encoding.UTF8.GetBytes(doc.ToJsonString()), DataAad));
 
     /// <summary>
     /// One sync: the cloud copy and this PC's merged against the last synced copy, the result
@@ -1138,7 +1142,7 @@ internal sealed partial class CloudSync : IDisposable
             // The row keeps its own key wrapping (a new password or an admin's copy set elsewhere).
             var kdf = row?.Kdf ?? account.Kdf;
             var rev = row != null && Eq(merged, cloud) ? row.Rev
-                : await SaveAsync(row?.Rev ?? 0, kdf, Convert.ToBase64String(Seal(account.DataKey, Encoding.UTF8.GetBytes(merged.ToJsonString()), DataAad)), ct);
+                : await SaveAsync(row?.Rev ?? 0, kdf, SealData(account.DataKey, merged), ct);
             if (rev == null) continue;
 
             SaveBase(merged);
