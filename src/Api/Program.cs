@@ -96,7 +96,6 @@ internal static class Program
         var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory, WebRootPath = wwwroot });
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         builder.WebHost.UseUrls("http://127.0.0.1:" + (o.Port ?? 0));
-        builder.Services.ConfigureHttpJsonOptions(j => j.SerializerOptions.NumberHandling = Json.Web.NumberHandling);
         var app = builder.Build();
         app.Lifetime.ApplicationStopped.Register(() =>
         {
