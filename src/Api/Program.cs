@@ -157,7 +157,7 @@ internal static class Program
 
         api.MapGet("/sources", () => sources.Playlists());
         api.MapPost("/sources", async (SourceInput i, CancellationToken ct) => new { id = await sources.AddAsync(i, ct) });
-        api.MapPost("/sources/test", async (SourceInput i, CancellationToken ct) => Found((await sources.TestAsync(i, ct)).Account));
+        api.MapPost("/sources/test", async (SourceInput i, CancellationToken ct) => (object?)(await sources.TestAsync(i, ct)).Account ?? new { ok = true });
         api.MapPut("/sources/{id:long}", async (long id, SourceInput i, CancellationToken ct) => { await sources.UpdateAsync(id, i, ct); return sources.Playlists(); });
         api.MapDelete("/sources/{id:long}", (long id) => { sources.Delete(id, true); return sources.Playlists(); });
         api.MapPost("/sources/{id:long}/refresh", (long id) => { sources.Refresh(id); return sources.RefreshState; });

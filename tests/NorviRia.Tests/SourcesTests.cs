@@ -66,6 +66,8 @@ public sealed class SourcesTests(Stack stack)
         Assert.Equal("Active", account.GetProperty("status").GetString());
         account = await pc.Post("/api/sources/test", new { kind = "stalker", url = stack.StandIn + "/stalker_portal/c/", mac = "00-1a-79-00-00-01" });
         Assert.Equal("Demo Plan", account.GetProperty("message").GetString());
+        var list = await pc.Post("/api/sources/test", new { kind = "m3u", url = stack.StandIn + "/get.php?username=demo&password=secret&type=m3u_plus" });
+        Assert.True(list.GetProperty("ok").GetBoolean());
 
         foreach (var (input, error) in new (object, string)[]
         {

@@ -514,6 +514,7 @@ internal sealed partial class SourceManager : IDisposable
     {
         var gen = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         (string, object?) s = ("$s", src.Id), g = ("$g", gen);
+        var showAdult = _settings.Current.ShowAdult;   // read before the transaction: SettingsStore.Update writes under its lock
         using var c = _db.Open();
         using var tx = new SqlTx(c);
         if (c.Scalar<long>("SELECT COUNT(*) FROM sources WHERE id = $s", s) == 0) return;   // deleted meanwhile
@@ -523,7 +524,7 @@ internal sealed partial class SourceManager : IDisposable
         foreach (var (kind, ext, name, adult) in f.Groups)
         {
             categories[(kind, ext)] = category([src.Id, kind, ext, name, categories.Count, adult, gen]);
-            if (adult && !_settings.Current.ShowAdult && !known.Contains((kind, ext)))
+            if (adult && !showAdult && !known.Contains((kind, ext)))
                 c.Exec("INSERT OR IGNORE INTO hidden_categories (source_id, kind, ext_id) VALUES ($s, $k, $e)", s, ("$k", kind), ("$e", ext));
         }
         foreach (var (kind, table, columns) in Tables)
