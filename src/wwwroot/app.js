@@ -6,6 +6,8 @@ const view = document.getElementById('view');
 const detailBox = document.getElementById('detail');
 let settings = {};
 let screen = '';
+// In the app window WebView2 gives the page window.chrome.webview; the main player's picture is behind the page.
+const inWindow = !!window.chrome?.webview;
 
 // Makes an element: props starting with "on" are listeners, the rest attributes; children are nodes or text.
 function h(tag, props, ...kids) {
@@ -38,7 +40,7 @@ function say(text) {
 
 // A click handler that runs the call and shows its error, if any.
 const act = (fn) => () => { say(''); Promise.resolve().then(fn).catch((e) => say(e.message)); };
-const play = (req) => act(() => api('/api/player/play', 'POST', req));
+const play = (req) => act(async () => { await api('/api/player/play', 'POST', req); if (inWindow) watch(); });
 const clock = (s) => { s = Math.floor(s); const m = Math.floor(s / 60); return `${Math.floor(m / 60) ? Math.floor(m / 60) + ':' : ''}${String(m % 60).padStart(2, '0')}:${String(s % 60).padStart(2, '0')}`; };
 const hm = (t) => new Date(t * 1000).toLocaleTimeString([], { hour: '2-digit', minute: '2-digit', hour12: !settings.clock24h });
 
@@ -195,12 +197,29 @@ function show(name) {
   screen = name;
   mark(document.querySelector('nav'), name);
   detailBox.hidden = true;
+  document.body.classList.remove('watching');
+  view.hidden = false;
   view.replaceChildren();
   say('');
   screens[name]().catch((e) => say(e.message));
 }
 
 // --- the player bar ---
+
+// The picture in the app window: the screen hides, the area between the nav and the bar turns transparent and
+// its rect goes to the player; a nav button brings the screen back over it.
+function watch() {
+  detailBox.hidden = true;
+  view.hidden = true;
+  document.body.classList.add('watching');
+  place();
+}
+
+function place() {
+  const top = document.querySelector('nav').getBoundingClientRect().bottom;
+  const bottom = document.getElementById('bar').getBoundingClientRect().top;
+  api('/api/player/viewport', 'POST', { x: 0, y: top, w: innerWidth, h: bottom - top, vw: innerWidth, vh: innerHeight }).catch((e) => say(e.message));
+}
 
 function bar(s) {
   const it = s.item;
@@ -212,6 +231,7 @@ function bar(s) {
 
 document.getElementById('pause').addEventListener('click', act(() => api('/api/player/pause', 'POST', {})));
 document.getElementById('stop').addEventListener('click', act(() => api('/api/player/stop', 'POST')));
+addEventListener('resize', () => { if (document.body.classList.contains('watching')) place(); });
 for (const b of document.querySelectorAll('nav button')) {
   b.dataset.id = b.dataset.screen;
   b.addEventListener('click', () => show(b.dataset.screen));
