@@ -1,8 +1,9 @@
 // Stand-in for the IPTV provider: an Xtream Codes panel (player_api.php, xmltv.php, get.php and the live, movie,
 // series and timeshift stream paths), a Stalker ("Ministra") portal under /stalker_portal/ with its guide and
 // create_link, and the stream files behind both. It serves catalogue.json; every stream answers media/sample.ts
-// (with range requests, so a player can seek) and every picture media/logo.png. Guide times are laid out around
-// the moment of the request: back-to-back half hours from two days ago to two days ahead.
+// (with range requests, so a player can seek; a live channel's then stays open, as live never ends) and every
+// picture media/logo.png. Guide times are laid out around the moment of the request: back-to-back half hours from
+// two days ago to two days ahead.
 
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -173,9 +174,9 @@ public static class Provider
         });
 
         foreach (var kind in new[] { "live", "movie", "series" })
-            app.MapGet($"/{kind}/{{u}}/{{p}}/{{file}}", (string u, string p, string file) =>
+            app.MapGet($"/{kind}/{{u}}/{{p}}/{{file}}", (string u, string p, string file, HttpContext ctx) =>
                 !LoggedIn(u, p) ? Results.StatusCode(401)
-                : Exists(cat, kind, Stem(file)) ? Sample() : Results.NotFound());
+                : Exists(cat, kind, Stem(file)) ? Sample(kind, ctx) : Results.NotFound());
 
         // Catch-up: the programme start in server time (UTC), "yyyy-MM-dd:HH-mm", within the channel's archive.
         app.MapGet("/timeshift/{u}/{p}/{minutes}/{start}/{file}", (string u, string p, string start, string file) =>
@@ -281,9 +282,9 @@ public static class Provider
         app.MapGet("/stalker_portal/portal.php", Portal);
 
         // The addresses create_link hands out; they play while the portal session that asked for them is signed in.
-        app.MapGet("/stalker_portal/play/{kind}/{file}", (string kind, string file, HttpRequest q) =>
-            !sessions.TryGetValue(q.Query["play_token"].ToString(), out var ok) || !ok ? Results.StatusCode(403)
-            : Exists(cat, kind, Stem(file)) ? Sample() : Results.NotFound());
+        app.MapGet("/stalker_portal/play/{kind}/{file}", (string kind, string file, HttpContext ctx) =>
+            !sessions.TryGetValue(ctx.Request.Query["play_token"].ToString(), out var ok) || !ok ? Results.StatusCode(403)
+            : Exists(cat, kind, Stem(file)) ? Sample(kind, ctx) : Results.NotFound());
 
         // A channel's cmd is "ffmpeg http://localhost/ch/{id}" (a placeholder only create_link turns into an address),
         // a movie's "/media/movie/{id}.mpg", an episode's "/media/series/{id}.mpg".
@@ -357,6 +358,16 @@ public static class Provider
     };
 
     static IResult Sample() => Results.File(Path.Combine(Media, "sample.ts"), "video/mp2t", enableRangeProcessing: true);
+
+    /// <summary>A live channel never ends: the sample, then the connection stays open until the player leaves.</summary>
+    static IResult Sample(string kind, HttpContext ctx) => kind != "live" ? Sample() : Results.Stream(async body =>
+    {
+        await using (var file = File.OpenRead(Path.Combine(Media, "sample.ts"))) await file.CopyToAsync(body);
+        await body.FlushAsync();
+        try { await Task.Delay(Timeout.Infinite, ctx.RequestAborted); }
+        catch (OperationCanceledException) { }
+    }, "video/mp2t");
+
     static string Root(HttpRequest q) => $"{q.Scheme}://{q.Host}";
     static string Stem(string file) => file.Split('.')[0];
     static string Text(long t) => DateTimeOffset.FromUnixTimeSeconds(t).ToString("yyyy-MM-dd HH:mm:ss", CI);

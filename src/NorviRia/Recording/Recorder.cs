@@ -92,16 +92,17 @@ internal sealed class Recorder : IDisposable
     /// <summary>Stops a recording that is running and keeps its file; any other is deleted with its file.</summary>
     public object Delete(long id)
     {
-        CancellationTokenSource? cts;
+        (CancellationTokenSource Cts, Task Run)? running;
         lock (_gate)
         {
-            cts = _running.TryGetValue(id, out var run) ? run.Cts : null;
+            running = _running.TryGetValue(id, out var run) ? run : null;
         }
         using var c = _db.Open();
-        if (cts is not null)
+        if (running is { } r)
         {
             c.Exec("UPDATE recordings SET state = 'stopped' WHERE id = $id", ("$id", id));
-            cts.Cancel();
+            r.Cts.Cancel();
+            r.Run.Wait();   // its file closed, so the next Delete removes it
             return Items(id)[0];
         }
         var file = c.Query("SELECT file FROM recordings WHERE id = $id", r => r.S(0), ("$id", id)).FirstOrDefault();
@@ -169,8 +170,7 @@ internal sealed class Recorder : IDisposable
     }
 
     /// <summary>
-    /// Copies the stream until the end time. A stream that ends or breaks before then is fetched again after a pause
-    /// (longer after each failure) and appended.
+    /// Copies the stream once, until the end time or until the stream ends.
     /// </summary>
     private async Task RecordAsync(long id, long channelId, string title, string file, PlayerService.Context? ctx,
         CancellationToken ct)
@@ -183,38 +183,15 @@ internal sealed class Recorder : IDisposable
             var (ua, referrer) = PlayerService.Headers(ch.Headers);
             ua ??= _sources.Get(ch.SourceId) is { } src ? _sources.UserAgentFor(src) : _settings.Current.EffectiveUserAgent;
             await using var output = new FileStream(file, FileMode.Append, FileAccess.Write, FileShare.Read);
-            var failures = 0;
-            for (var pass = 0; !ct.IsCancellationRequested; pass++)
+            using var req = new HttpRequestMessage(HttpMethod.Get, ctx.Url);
+            req.Headers.TryAddWithoutValidation("User-Agent", ua);
+            if (referrer is not null)
             {
-                if (pass > 0)
-                {
-                    await Task.Delay(TimeSpan.FromSeconds(Math.Min(1 + failures * 1.5, 8)), ct);
-                }
-                try
-                {
-                    // A Stalker link may serve only once, so every fetch after the first asks for a fresh one.
-                    if (pass > 0 && ctx.Renew is { } renew)
-                    {
-                        ctx.Url = await renew(ct);
-                    }
-                    using var req = new HttpRequestMessage(HttpMethod.Get, ctx.Url);
-                    req.Headers.TryAddWithoutValidation("User-Agent", ua);
-                    if (referrer is not null)
-                    {
-                        req.Headers.TryAddWithoutValidation("Referer", referrer);
-                    }
-                    using var res = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
-                    res.EnsureSuccessStatusCode();
-                    await (await res.Content.ReadAsStreamAsync(ct)).CopyToAsync(output, ct);
-                    failures = 0;
-                }
-                catch (Exception ex) when (ex is HttpRequestException or IOException or SourceException or TaskCanceledException
-                                               && !ct.IsCancellationRequested)
-                {
-                    failures++;
-                    Log.Warn($"Recording {title}: {ex.Message}");
-                }
+                req.Headers.TryAddWithoutValidation("Referer", referrer);
             }
+            using var res = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
+            res.EnsureSuccessStatusCode();
+            await (await res.Content.ReadAsStreamAsync(ct)).CopyToAsync(output, ct);
         }
         catch (OperationCanceledException)
         {

@@ -280,7 +280,8 @@ internal sealed partial class PlayerService : IDisposable
             _s.Error = _s.Message = null;
             _dirty = true;
         }
-        _mpv?.CommandAsync("stop");
+        // Waited on: mpv runs a waited-on loadfile ahead of queued async commands, so a queued stop could clear it.
+        _mpv?.Command("stop");
     }
 
     public void Pause(bool? value)
@@ -554,6 +555,10 @@ internal sealed partial class PlayerService : IDisposable
                     _s.Status = "loading";
                     break;
                 case "playback-restart":
+                    if (_ctx is null)
+                    {
+                        break; // raised for a file that Stop has already ended
+                    }
                     _s.Status = _s.Paused ? "paused" : "playing";
                     _s.Message = null;
                     _s.Error = null;
