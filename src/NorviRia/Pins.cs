@@ -75,13 +75,14 @@ internal sealed class Pins
 
     private static List<string> KeysFor(List<string> groups, List<string> keys, Dictionary<string, string> keyOf, Dictionary<string, string> idOf)
     {
-        // Keys this device cannot resolve keep their place; resolvable slots take the local
-        // groups in displayed order.
+        // Keys this device cannot resolve, and those past the MaxGroups it shows, keep their
+        // place; resolvable slots take the local groups in displayed order.
         var fromGroups = new Queue<string>(groups.Select(g => keyOf.GetValueOrDefault(g)).OfType<string>().Distinct());
         var keep = new List<string>();
+        var resolvable = 0;
         foreach (var k in keys)
         {
-            if (!idOf.ContainsKey(k))
+            if (!idOf.ContainsKey(k) || ++resolvable > MaxGroups)
             {
                 keep.Add(k);
             }

@@ -43,7 +43,7 @@ static partial class XmltvImporter
 	{
 		// Opened here so a gzip file can be detected before the reader wraps it.
 		using var fs = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16);
-		Stream stream = IsGzip(fs) ? new GZipStream(fs, CompressionMode.Decompress) : fs;
+		using Stream stream = IsGzip(fs) ? new GZipStream(fs, CompressionMode.Decompress) : fs;
 		var xs = new XmlReaderSettings
 		{
 			DtdProcessing = DtdProcessing.Ignore,

@@ -75,6 +75,30 @@ public sealed class CloudTests(Stack stack)
     }
 
     [Fact]
+    public async Task PinsPastTheGroupsShownStayOnTheAccount()
+    {
+        // Nine lists of three live groups: more groups than the guide pins (24).
+        await using var pc = await stack.StartPcAsync();
+        for (var n = 0; n < 9; n++)
+            await pc.Post("/api/sources", new { name = "List " + n, kind = "m3u", url = stack.StandIn + "/get.php?username=demo&password=secret&type=m3u_plus&n=" + n });
+        await Pc.WaitAsync(async () => Items(await pc.Get("/api/live/groups?hidden=true")).Count(g => long.TryParse(g.GetProperty("id").GetString(), out _)) == 27
+            && !(await pc.Get("/api/sources/refresh")).GetProperty("busy").GetBoolean());
+        var ids = Items(await pc.Get("/api/live/groups?hidden=true")).Select(g => g.GetProperty("id").GetString()!).Where(id => long.TryParse(id, out _)).ToList();
+        async Task<List<string>> Pin(string name, IEnumerable<string> value)
+        {
+            await pc.Post("/api/settings", new Dictionary<string, object> { [name] = value });
+            return Items((await pc.Get("/api/settings")).GetProperty("pinnedKeys")).Select(k => k.GetString()!).ToList();
+        }
+        var first = await Pin("pinnedGroups", ids[..24]);
+        var rest = await Pin("pinnedGroups", ids[24..]);
+        Assert.Equal([24, 3], new[] { first.Count, rest.Count });
+
+        // The account's 27 keys (pinned on two PCs, say): the guide shows the first 24, the account keeps all.
+        Assert.Equal(first.Concat(rest), await Pin("pinnedKeys", first.Concat(rest)));
+        Assert.Equal(ids[..24], Items((await pc.Get("/api/settings")).GetProperty("pinnedGroups")).Select(g => g.GetString()!));
+    }
+
+    [Fact]
     public async Task SignInErrorsAreSentences()
     {
         var email = NewEmail();

@@ -145,7 +145,7 @@ internal sealed class Recorder : IDisposable
                 return;
             }
             using var c = _db.Open();
-            var row = c.Query("SELECT channel_id, title, stop, file FROM recordings WHERE id = $id",
+            var row = c.Query("SELECT channel_id, title, stop, file FROM recordings WHERE id = $id AND state IN ('scheduled', 'recording')",
                 r => (Channel: r.L(0), Title: r.S(1)!, Stop: r.L(2), File: r.S(3)), ("$id", id)).FirstOrDefault();
             if (row.Title is null)
             {

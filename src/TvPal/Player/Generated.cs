@@ -58,15 +58,23 @@ internal sealed class MpvPlayer : IDisposable
 
         // Initial options (video output host window). Failures are non-fatal: warn + continue
         // so hwdec/profile issues don't block startup.
-        if (wid != 0)
-            Check(MpvNative.mpv_set_option_string(_ctx, "wid", wid.ToInt64().ToString(CultureInfo.InvariantCulture)), "wid");
-        foreach (var (name, data) in options)
+        try
         {
-            int rc = MpvNative.mpv_set_option_string(_ctx, name, data);
-            if (rc < 0) LogMessage?.Invoke("warn", $"option {name}={data}: {ErrorString(rc)}");
-        }
+            if (wid != 0)
+                Check(MpvNative.mpv_set_option_string(_ctx, "wid", wid.ToInt64().ToString(CultureInfo.InvariantCulture)), "wid");
+            foreach (var (name, data) in options)
+            {
+                int rc = MpvNative.mpv_set_option_string(_ctx, name, data);
+                if (rc < 0) Log.Warn($"mpv option {name}={data}: {ErrorString(rc)}"); // no handler can be subscribed yet
+            }
 
-        Check(MpvNative.mpv_initialize(_ctx), "initialize");
+            Check(MpvNative.mpv_initialize(_ctx), "initialize");
+        }
+        catch
+        {
+            MpvNative.mpv_terminate_destroy(_ctx); // the caller gets no player to dispose
+            throw;
+        }
 
         MpvNative.mpv_request_log_messages(_ctx, "warn");
 
@@ -131,6 +139,7 @@ internal sealed class MpvPlayer : IDisposable
                 switch (ev.EventId)
                 {
                     case MpvEventId.None:
+                        if (_disposed != 0) return; // woken by Dispose
                         continue;
                     case MpvEventId.Shutdown:
                         return;
@@ -204,7 +213,11 @@ internal sealed class MpvPlayer : IDisposable
         if (Interlocked.Exchange(ref _disposed, 1) != 0 || _ctx == 0) return;
         Run(["quit"], async: true);
         if (!_eventThread.Join(TimeSpan.FromSeconds(3)))
+        {
+            // The loop still runs on the handle: woken, it returns, and only then is the handle destroyed.
             MpvNative.mpv_wakeup(_ctx);
+            _eventThread.Join();
+        }
         MpvNative.mpv_terminate_destroy(_ctx);
         _ctx = 0;
     }

@@ -581,8 +581,8 @@ internal sealed partial class PlayerService : IDisposable
                             if (ctx.HistoryKind is "movie" or "episode" or "recording" && _s.Duration > 0)
                             {
                                 var end = _s.Duration;
-                                _catalog.TouchHistory(ctx.HistoryKind, ctx.SourceId, ctx.ExtId,
-                                    null, null, ctx.ParentExtId, end, end);
+                                WriteLater(() => _catalog.TouchHistory(ctx.HistoryKind, ctx.SourceId, ctx.ExtId,
+                                    null, null, ctx.ParentExtId, end, end));
                             }
                         }
                         else if (_retries < MaxRetries)
@@ -621,6 +621,7 @@ internal sealed partial class PlayerService : IDisposable
                 return; // something else happened while waiting: the user moved on, or the retry count restarted
             }
             ctx = _ctx;
+            _stableSince = -1; // stable again only counting from this reload's first tick
         }
         // A fresh link first. A link that never opened still expires, and "bad URL" is the wrong thing to
         // report when hitting retry fetches a new one.

@@ -51,9 +51,9 @@ internal static partial class M3uParser
 
         while (await reader.ReadLineAsync(ct) is { } line)
         {
-            lineNo++;
             var text = line.Trim();
             if (text.Length == 0) continue;
+            lineNo++;
 
             if (text.StartsWith("#EXTM3U", StringComparison.OrdinalIgnoreCase))
             {
