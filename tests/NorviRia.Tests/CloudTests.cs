@@ -81,9 +81,12 @@ public sealed class CloudTests(Stack stack)
         await using var pc = await stack.StartPcAsync();
         for (var n = 0; n < 9; n++)
             await pc.Post("/api/sources", new { name = "List " + n, kind = "m3u", url = stack.StandIn + "/get.php?username=demo&password=secret&type=m3u_plus&n=" + n });
-        await Pc.WaitAsync(async () => Items(await pc.Get("/api/live/groups?hidden=true")).Count(g => long.TryParse(g.GetProperty("id").GetString(), out _)) == 27
-            && !(await pc.Get("/api/sources/refresh")).GetProperty("busy").GetBoolean());
-        var ids = Items(await pc.Get("/api/live/groups?hidden=true")).Select(g => g.GetProperty("id").GetString()!).Where(id => long.TryParse(id, out _)).ToList();
+        List<string> ids = [];
+        await Pc.WaitAsync(async () =>
+        {
+            ids = Items(await pc.Get("/api/live/groups?hidden=true")).Select(g => g.GetProperty("id").GetString()!).Where(id => long.TryParse(id, out _)).ToList();
+            return ids.Count == 27 && !(await pc.Get("/api/sources/refresh")).GetProperty("busy").GetBoolean();
+        });
         async Task<List<string>> Pin(string name, IEnumerable<string> value)
         {
             await pc.Post("/api/settings", new Dictionary<string, object> { [name] = value });
