@@ -1,4 +1,4 @@
-// Stand-in for the cloud project's `tvpal-admin` server function, as src/NorviRia.Cloud/People/People.cs calls it.
+// Stand-in for the cloud project's `tvpal-admin` server function, as src/Cloud/People.cs calls it.
 // Only accounts named as admins when the stand-in started may call it (`me` answers 403 to anyone else). For the
 // caller: me (their admin key and sealed presets), setup, reseal, presets. For other people's accounts: list, create
 // (a real user with a sync row that their CloudSync opens), get, save (a new rev, or none when expected_rev is

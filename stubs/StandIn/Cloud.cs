@@ -1,4 +1,4 @@
-// Stand-in for the TvPal cloud project (auth, REST and functions), as src/TvPal/Cloud/CloudSync.cs calls it:
+// Stand-in for the TvPal cloud project (auth, REST and functions), as src/Cloud/CloudSync.cs calls it:
 // sign-up, the password and refresh-token grants, logout, the caller's playpal_sync row, the playpal_save RPC and
 // the tvpal-admin function (Admin.cs). Every call needs the apikey header; all but sign-in need a bearer token.
 // State lives in CloudState, in memory.
