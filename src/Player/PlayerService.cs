@@ -50,7 +50,7 @@ internal sealed partial class PlayerService : IDisposable
     private readonly EventHub _hub;
     private readonly Timer _flush;
     private readonly object _gate = new();
-    private readonly PlayerSnapshot _s = new();
+    private readonly PlayerSnapshot _state = new();
 
     private MpvPlayer? _mpv;
     private Context? _ctx;
@@ -72,7 +72,7 @@ internal sealed partial class PlayerService : IDisposable
         _sources = sources;
         _settings = settings;
         _hub = hub;
-        _s.Volume = settings.Current.Volume;
+        _state.Volume = settings.Current.Volume;
 
         _flush = new Timer(_ =>
         {
@@ -149,7 +149,7 @@ internal sealed partial class PlayerService : IDisposable
 
         lock (_gate)
         {
-            _s.Available = true;
+            _state.Available = true;
             _dirty = true;
         }
     }
@@ -170,7 +170,7 @@ internal sealed partial class PlayerService : IDisposable
         mpv.TrySetProperty("demuxer-max-back-bytes", $"{s.LiveBufferMb}MiB");
         mpv.TrySetProperty("user-agent", s.EffectiveUserAgent);
         // The current delay has to survive the settings being saved; it is a per-item value everywhere else.
-        mpv.TrySetProperty("audio-delay", _s.AudioDelay.ToString(CultureInfo.InvariantCulture));
+        mpv.TrySetProperty("audio-delay", _state.AudioDelay.ToString(CultureInfo.InvariantCulture));
     }
 
     // --- commands ---
@@ -200,9 +200,9 @@ internal sealed partial class PlayerService : IDisposable
             {
                 var saved = _catalog.GetResume(ctx.HistoryKind, ctx.SourceId, ctx.ExtId);
                 // Start over if it was nearly finished, so reopening a finished film does not land on the credits.
-                if (saved is { } r && r.Item1 > 30 && (r.Item2 <= 0 || r.Item1 < r.Item2 * 0.95))
+                if (saved is { } r && r.Position > 30 && (r.Duration <= 0 || r.Position < r.Duration * 0.95))
                 {
-                    start = Math.Max(0, r.Item1 - 5); // a few seconds back so the scene is not missed
+                    start = Math.Max(0, r.Position - 5); // a few seconds back so the scene is not missed
                 }
             }
         }
@@ -219,16 +219,16 @@ internal sealed partial class PlayerService : IDisposable
             _retries = 0;
             _stableSince = -1;
             _lastStreamError = null;
-            _s.AudioDelay = delay;
-            _s.Status = "loading";
-            _s.Item = ctx.Item;
-            _s.Position = _s.Duration = 0;
-            _s.Error = _s.Message = null;
-            _s.Audio = [];
-            _s.Subs = [];
-            _s.Width = _s.Height = null;
-            _s.VideoCodec = _s.AudioCodec = _s.Hwdec = null;
-            _s.Fps = null;
+            _state.AudioDelay = delay;
+            _state.Status = "loading";
+            _state.Item = ctx.Item;
+            _state.Position = _state.Duration = 0;
+            _state.Error = _state.Message = null;
+            _state.Audio = [];
+            _state.Subs = [];
+            _state.Width = _state.Height = null;
+            _state.VideoCodec = _state.AudioCodec = _state.Hwdec = null;
+            _state.Fps = null;
             _dirty = true;
         }
         // Set before the file opens so the audio never plays once with the wrong offset.
@@ -258,8 +258,8 @@ internal sealed partial class PlayerService : IDisposable
         {
             lock (_gate)
             {
-                _s.Status = "error";
-                _s.Error = "The player could not open this stream.";
+                _state.Status = "error";
+                _state.Error = "The player could not open this stream.";
                 _dirty = true;
             }
         }
@@ -274,10 +274,10 @@ internal sealed partial class PlayerService : IDisposable
             _ctx = null;
             _generation++;
             _expectingReplace = false;
-            _s.Status = "idle";
-            _s.Item = null;
-            _s.Position = _s.Duration = 0;
-            _s.Error = _s.Message = null;
+            _state.Status = "idle";
+            _state.Item = null;
+            _state.Position = _state.Duration = 0;
+            _state.Error = _state.Message = null;
             _dirty = true;
         }
         // Waited on: mpv runs a waited-on loadfile ahead of queued async commands, so a queued stop could clear it.
@@ -286,7 +286,7 @@ internal sealed partial class PlayerService : IDisposable
 
     public void Pause(bool? value)
     {
-        var pause = value ?? !_s.Paused;
+        var pause = value ?? !_state.Paused;
         _mpv?.TrySetProperty("pause", pause ? "yes" : "no");
     }
 
@@ -332,7 +332,7 @@ internal sealed partial class PlayerService : IDisposable
         {
             mpv.TrySetProperty("mute", m ? "yes" : "no");
         }
-        var next = value ?? (delta is { } d ? _s.Volume + d : null);
+        var next = value ?? (delta is { } d ? _state.Volume + d : null);
         if (next is { } v)
         {
             v = Math.Clamp(Math.Round(v), 0, 150);
@@ -357,7 +357,7 @@ internal sealed partial class PlayerService : IDisposable
         Context? ctx;
         lock (_gate)
         {
-            _s.AudioDelay = value;
+            _state.AudioDelay = value;
             _dirty = true;
             ctx = _ctx;
         }
@@ -391,8 +391,8 @@ internal sealed partial class PlayerService : IDisposable
         {
             value = mode is not null && AspectModes.Contains(mode)
                 ? mode
-                : AspectModes[(Array.IndexOf(AspectModes, _s.Aspect) + 1) % AspectModes.Length];
-            _s.Aspect = value;
+                : AspectModes[(Array.IndexOf(AspectModes, _state.Aspect) + 1) % AspectModes.Length];
+            _state.Aspect = value;
             _dirty = true;
         }
         if (mpv is null)
@@ -416,9 +416,9 @@ internal sealed partial class PlayerService : IDisposable
         {
             return;
         }
-        var m = (Clamp01(x / vw), Clamp01(y / vh), Clamp01((vw - x - w) / vw), Clamp01((vh - y - h) / vh));
+        (double Left, double Top, double Right, double Bottom) m = (Clamp01(x / vw), Clamp01(y / vh), Clamp01((vw - x - w) / vw), Clamp01((vh - y - h) / vh));
         // Margins that leave almost nothing of the window mean the layout has collapsed; they are ignored.
-        if (m.Item1 + m.Item3 > 0.99 || m.Item2 + m.Item4 > 0.99)
+        if (m.Left + m.Right > 0.99 || m.Top + m.Bottom > 0.99)
         {
             return;
         }
@@ -430,9 +430,7 @@ internal sealed partial class PlayerService : IDisposable
             _slide?.Cancel();
             _slide = null;
             from = _margins;
-            var (a, b, c, d) = (m.Item1, m.Item2, m.Item3, m.Item4);
-            var (pa, pb, pc, pd) = from;
-            if (a == pa && b == pb && c == pc && d == pd)
+            if (m == from)
             {
                 return;
             }
@@ -450,8 +448,8 @@ internal sealed partial class PlayerService : IDisposable
     /// Eases the margins from one rect to the other over <paramref name="ms"/> milliseconds, setting them about
     /// every 10 ms. A newer viewport call cancels the slide.
     /// </summary>
-    private async Task SlideAsync(MpvPlayer mpv, (double, double, double, double) from,
-        (double, double, double, double) to, int ms, CancellationToken token)
+    private async Task SlideAsync(MpvPlayer mpv, (double Left, double Top, double Right, double Bottom) from,
+        (double Left, double Top, double Right, double Bottom) to, int ms, CancellationToken token)
     {
         var clock = Stopwatch.StartNew();
         while (true)
@@ -459,10 +457,10 @@ internal sealed partial class PlayerService : IDisposable
             var t = Math.Min(1, clock.Elapsed.TotalMilliseconds / ms);
             var e = 1 - Math.Pow(1 - t, 4);
             var now = (
-                from.Item1 + (to.Item1 - from.Item1) * e,
-                from.Item2 + (to.Item2 - from.Item2) * e,
-                from.Item3 + (to.Item3 - from.Item3) * e,
-                from.Item4 + (to.Item4 - from.Item4) * e);
+                from.Left + (to.Left - from.Left) * e,
+                from.Top + (to.Top - from.Top) * e,
+                from.Right + (to.Right - from.Right) * e,
+                from.Bottom + (to.Bottom - from.Bottom) * e);
             lock (_slideGate)
             {
                 if (token.IsCancellationRequested)
@@ -495,14 +493,14 @@ internal sealed partial class PlayerService : IDisposable
         }
     }
 
-    private void ApplyMargins(MpvPlayer mpv, (double, double, double, double) m)
+    private void ApplyMargins(MpvPlayer mpv, (double Left, double Top, double Right, double Bottom) m)
     {
         _margins = m;
         var culture = CultureInfo.InvariantCulture;
-        mpv.TrySetProperty("video-margin-ratio-left", m.Item1.ToString(culture));
-        mpv.TrySetProperty("video-margin-ratio-top", m.Item2.ToString(culture));
-        mpv.TrySetProperty("video-margin-ratio-right", m.Item3.ToString(culture));
-        mpv.TrySetProperty("video-margin-ratio-bottom", m.Item4.ToString(culture));
+        mpv.TrySetProperty("video-margin-ratio-left", m.Left.ToString(culture));
+        mpv.TrySetProperty("video-margin-ratio-top", m.Top.ToString(culture));
+        mpv.TrySetProperty("video-margin-ratio-right", m.Right.ToString(culture));
+        mpv.TrySetProperty("video-margin-ratio-bottom", m.Bottom.ToString(culture));
     }
 
     // Rounded to four decimals, so tiny changes of the rect compare equal and do not count as a move.
@@ -514,7 +512,7 @@ internal sealed partial class PlayerService : IDisposable
     {
         lock (_gate)
         {
-            return _s.Copy();
+            return _state.Copy();
         }
     }
 
@@ -552,16 +550,16 @@ internal sealed partial class PlayerService : IDisposable
             {
                 case "start-file":
                     _expectingReplace = false;
-                    _s.Status = "loading";
+                    _state.Status = "loading";
                     break;
                 case "playback-restart":
                     if (_ctx is null)
                     {
                         break; // raised for a file that Stop has already ended
                     }
-                    _s.Status = _s.Paused ? "paused" : "playing";
-                    _s.Message = null;
-                    _s.Error = null;
+                    _state.Status = _state.Paused ? "paused" : "playing";
+                    _state.Message = null;
+                    _state.Error = null;
                     break;
                 case "end-file":
                     if (detail is "stop" or "quit" or "redirect")
@@ -570,17 +568,17 @@ internal sealed partial class PlayerService : IDisposable
                         // and treating it as such is what ended episode runs early.
                         if (!_expectingReplace && detail != "redirect" && _ctx is null)
                         {
-                            _s.Status = "idle";
+                            _state.Status = "idle";
                         }
                     }
                     else if (_ctx is { } ctx)
                     {
                         if (detail == "eof" && !ctx.IsLive)
                         {
-                            _s.Status = "ended";
-                            if (ctx.HistoryKind is "movie" or "episode" or "recording" && _s.Duration > 0)
+                            _state.Status = "ended";
+                            if (ctx.HistoryKind is "movie" or "episode" or "recording" && _state.Duration > 0)
                             {
-                                var end = _s.Duration;
+                                var end = _state.Duration;
                                 WriteLater(() => _catalog.TouchHistory(ctx.HistoryKind, ctx.SourceId, ctx.ExtId,
                                     null, null, ctx.ParentExtId, end, end));
                             }
@@ -588,15 +586,15 @@ internal sealed partial class PlayerService : IDisposable
                         else if (_retries < MaxRetries)
                         {
                             _retries++;
-                            _s.Status = "buffering";
-                            _s.Message = $"Reconnecting… ({_retries}/{MaxRetries})";
-                            retry = (_generation, _retries, ctx.IsLive ? 0 : _s.Position);
+                            _state.Status = "buffering";
+                            _state.Message = $"Reconnecting… ({_retries}/{MaxRetries})";
+                            retry = (_generation, _retries, ctx.IsLive ? 0 : _state.Position);
                         }
                         else
                         {
-                            _s.Status = "error";
-                            _s.Message = null;
-                            _s.Error = FriendlyError(detail, _lastStreamError);
+                            _state.Status = "error";
+                            _state.Message = null;
+                            _state.Error = FriendlyError(detail, _lastStreamError);
                             Log.Warn("Playback failed: " + detail + " " + _lastStreamError);
                         }
                     }
@@ -639,9 +637,9 @@ internal sealed partial class PlayerService : IDisposable
                     {
                         return;
                     }
-                    _s.Status = "error";
-                    _s.Message = null;
-                    _s.Error = ex.Message;
+                    _state.Status = "error";
+                    _state.Message = null;
+                    _state.Error = ex.Message;
                     _dirty = true;
                     return;
                 }
@@ -713,81 +711,81 @@ internal sealed partial class PlayerService : IDisposable
             switch (name)
             {
                 case "pause":
-                    _s.Paused = value is true;
-                    if (_s.Status is "playing" or "paused")
+                    _state.Paused = value is true;
+                    if (_state.Status is "playing" or "paused")
                     {
-                        _s.Status = _s.Paused ? "paused" : "playing";
+                        _state.Status = _state.Paused ? "paused" : "playing";
                     }
                     break;
                 case "time-pos":
-                    _s.Position = value as double? ?? 0;
-                    if (_s.Position > 0 && _s.Status == "loading")
+                    _state.Position = value as double? ?? 0;
+                    if (_state.Position > 0 && _state.Status == "loading")
                     {
-                        _s.Status = _s.Paused ? "paused" : "playing";
+                        _state.Status = _state.Paused ? "paused" : "playing";
                     }
                     // Reset the retry budget only once playback has been stable for a while, so a stream that
                     // starts and dies still runs out of attempts instead of looping forever.
                     if (_stableSince < 0)
                     {
-                        _stableSince = _s.Position;
+                        _stableSince = _state.Position;
                     }
-                    else if (_s.Position - _stableSince > 20)
+                    else if (_state.Position - _stableSince > 20)
                     {
                         _retries = 0;
                     }
                     tick = true;
                     break;
                 case "duration":
-                    _s.Duration = value as double? ?? 0;
+                    _state.Duration = value as double? ?? 0;
                     break;
                 case "paused-for-cache":
-                    if (value is true && _s.Status == "playing")
+                    if (value is true && _state.Status == "playing")
                     {
-                        _s.Status = "buffering";
+                        _state.Status = "buffering";
                     }
-                    else if (value is not true && _s.Status == "buffering" && _s.Message is null)
+                    else if (value is not true && _state.Status == "buffering" && _state.Message is null)
                     {
-                        _s.Status = _s.Paused ? "paused" : "playing";
+                        _state.Status = _state.Paused ? "paused" : "playing";
                     }
                     break;
                 case "cache-buffering-state":
-                    _s.Buffering = (int)(value as long? ?? 0);
+                    _state.Buffering = (int)(value as long? ?? 0);
                     break;
                 case "seekable":
-                    _s.Seekable = value is true;
+                    _state.Seekable = value is true;
                     break;
                 case "volume":
-                    _s.Volume = value as double? ?? _s.Volume;
+                    _state.Volume = value as double? ?? _state.Volume;
                     break;
                 case "mute":
-                    _s.Muted = value is true;
+                    _state.Muted = value is true;
                     break;
                 case "track-list":
                     ParseTracks(value as string);
                     break;
                 case "width":
-                    _s.Width = value is long w ? (int)w : null;
+                    _state.Width = value is long w ? (int)w : null;
                     break;
                 case "height":
-                    _s.Height = value is long h ? (int)h : null;
+                    _state.Height = value is long h ? (int)h : null;
                     break;
                 case "video-format":
-                    _s.VideoCodec = value as string;
+                    _state.VideoCodec = value as string;
                     break;
                 case "audio-codec-name":
-                    _s.AudioCodec = value as string;
+                    _state.AudioCodec = value as string;
                     break;
                 case "hwdec-current":
-                    _s.Hwdec = value as string;
+                    _state.Hwdec = value as string;
                     break;
                 case "container-fps":
-                    _s.Fps = value as double?;
+                    _state.Fps = value as double?;
                     break;
                 case "demuxer-cache-duration":
-                    _s.Cache = value as double? ?? 0;
+                    _state.Cache = value as double? ?? 0;
                     break;
                 case "audio-params/channel-count":
-                    _s.Channels = value is long ch ? (int)ch : null;
+                    _state.Channels = value is long ch ? (int)ch : null;
                     break;
             }
             _dirty = true;
@@ -835,8 +833,8 @@ internal sealed partial class PlayerService : IDisposable
             {
             }
         }
-        _s.Audio = audio;
-        _s.Subs = subs;
+        _state.Audio = audio;
+        _state.Subs = subs;
     }
 
     private static string LanguageName(string code)
@@ -864,8 +862,8 @@ internal sealed partial class PlayerService : IDisposable
         lock (_gate)
         {
             ctx = _ctx;
-            pos = _s.Position;
-            dur = _s.Duration;
+            pos = _state.Position;
+            dur = _state.Duration;
             if (ctx is null || ctx.HistoryKind is not ("movie" or "episode" or "recording") || pos < 5)
             {
                 return;
@@ -926,7 +924,7 @@ internal sealed partial class PlayerService : IDisposable
                 return;
             }
             _dirty = false;
-            snap = _s.Copy();
+            snap = _state.Copy();
         }
         _hub.Publish("player", snap);
     }
@@ -1027,7 +1025,7 @@ internal sealed partial class PlayerService : IDisposable
                     var epId = req.EpisodeId ?? throw new SourceException("Pick an episode.");
                     // Each provider kind finds its episodes differently; only Stalker links need renewing.
                     Func<CancellationToken, Task<string>>? epRenew = null;
-                    string normalUrl, epName, epLabel;
+                    string epUrl, epName, epLabel;
                     if (src.Kind == "stalker")
                     {
                         var info = await _catalog.StalkerSeriesInfoAsync(src, m.ExtId, ct).ConfigureAwait(false);
@@ -1039,7 +1037,7 @@ internal sealed partial class PlayerService : IDisposable
                         var cmd = Json.NonEmpty(e, "cmd");
                         var part = Json.NonEmpty(e, "series");
                         epRenew = c => _sources.StalkerLinkAsync(src, "vod", cmd!, part, c);
-                        normalUrl = await epRenew(ct).ConfigureAwait(false);
+                        epUrl = await epRenew(ct).ConfigureAwait(false);
                         epName = Json.NonEmpty(e, "title") ?? "Episode";
                         epLabel = $"{m.Name} · S{Json.Long(e, "season") ?? 1} E{Json.Long(e, "episode_num") ?? 1}";
                     }
@@ -1051,23 +1049,23 @@ internal sealed partial class PlayerService : IDisposable
                         {
                             throw new KeyNotFoundException("Episode not found.");
                         }
-                        normalUrl = _sources.Client(src).EpisodeUrl(epId,
+                        epUrl = _sources.Client(src).EpisodeUrl(epId,
                             Json.NonEmpty(e, "container_extension"));
                         epName = Json.NonEmpty(e, "title") ?? "Episode";
                         epLabel = $"{m.Name} · S{Json.Long(e, "season") ?? 1} E{Json.Long(e, "episode_num") ?? 1}";
                     }
                     else
                     {
-                        var (Url, Name, Season, Episode) = _catalog.M3uEpisode(m.Id, epId)
+                        var (m3uUrl, title, season, episode) = _catalog.M3uEpisode(m.Id, epId)
                             ?? throw new KeyNotFoundException("Episode not found.");
-                        normalUrl = Url ?? throw new SourceException("This episode has no stream address.");
-                        epName = Name ?? "Episode";
-                        epLabel = $"{m.Name} · S{Season} E{Episode}";
+                        epUrl = m3uUrl ?? throw new SourceException("This episode has no stream address.");
+                        epName = title ?? "Episode";
+                        epLabel = $"{m.Name} · S{season} E{episode}";
                     }
                     return new Context
                     {
                         Item = new PlayItemDto("episode", m.Id, epId, epName, epLabel, m.Poster),
-                        Url = normalUrl,
+                        Url = epUrl,
                         Options = Options(epName, _sources.UserAgentFor(src), null),
                         HistoryKind = "episode",
                         SourceId = m.SourceId,
@@ -1141,8 +1139,7 @@ internal sealed partial class PlayerService : IDisposable
                             ? XtreamCatchupUrl(src, ch, start, end)
                             : M3uCatchupUrl(ch, start, end)
                               ?? throw new SourceException("Catch-up is not available for this channel.");
-                        var airing = _catalog.ProgramAt(ch.Id, start + 1)?.T ?? ch.Name;
-                        label = airing;
+                        label = _catalog.ProgramAt(ch.Id, start + 1)?.T ?? ch.Name;
                         channelName = ch.Name;
                     }
                     return new Context
@@ -1163,7 +1160,7 @@ internal sealed partial class PlayerService : IDisposable
         }
     }
 
-    private string XtreamCatchupUrl(NorviRia.Sources.SourceRecord src, Catalog.ChannelRow ch, long start, long end)
+    private string XtreamCatchupUrl(SourceRecord src, Catalog.ChannelRow ch, long start, long end)
     {
         var serverZone = ServerTimeZone(src);
         var dt = DateTimeOffset.FromUnixTimeSeconds(start).UtcDateTime;
@@ -1176,18 +1173,18 @@ internal sealed partial class PlayerService : IDisposable
         }
 
         // An M3U list whose links follow the Xtream layout still has the timeshift path.
-        var uri = XtreamLivePath().Match(ch.Url ?? "");
-        if (!uri.Success)
+        var match = XtreamLivePath().Match(ch.Url ?? "");
+        if (!match.Success)
         {
             throw new SourceException("Catch-up is not available for this channel.");
         }
-        return $"{uri.Groups["base"].Value}/timeshift/{uri.Groups["u"].Value}/{uri.Groups["p"].Value}/{minutes}/{local.ToString("yyyy-MM-dd':'HH-mm", CultureInfo.InvariantCulture)}/{uri.Groups["id"].Value}.ts";
+        return $"{match.Groups["base"].Value}/timeshift/{match.Groups["u"].Value}/{match.Groups["p"].Value}/{minutes}/{local.ToString("yyyy-MM-dd':'HH-mm", CultureInfo.InvariantCulture)}/{match.Groups["id"].Value}.ts";
     }
 
     [GeneratedRegex(@"^(?<base>https?://[^/]+(?:/.*?)?)/live/(?<u>[^/]+)/(?<p>[^/]+)/(?<id>\d+)(?:\.\w+)?$")]
     private static partial Regex XtreamLivePath();
 
-    private static TimeZoneInfo? ServerTimeZone(NorviRia.Sources.SourceRecord src)
+    private static TimeZoneInfo? ServerTimeZone(SourceRecord src)
     {
         if (src.AccountJson is null)
         {
@@ -1195,7 +1192,7 @@ internal sealed partial class PlayerService : IDisposable
         }
         try
         {
-            var acc = JsonSerializer.Deserialize<NorviRia.Sources.AccountInfo>(src.AccountJson, Json.Web);
+            var acc = JsonSerializer.Deserialize<AccountInfo>(src.AccountJson, Json.Web);
             var tz = acc?.Timezone;
             return tz is null ? null : TimeZoneInfo.FindSystemTimeZoneById(tz);
         }
