@@ -41,8 +41,8 @@ internal sealed class Recorder : IDisposable
         {
             using var c = _db.Open();
             var row = c.Query("SELECT title, channel, logo, file FROM recordings WHERE id = $id",
-                r => (r.S(0), r.S(1), r.S(2), r.S(3)), ("$id", id)).FirstOrDefault();
-            return row.Item4 is { } file && File.Exists(file) ? row : throw new KeyNotFoundException("Recording not found.");
+                r => (Name: r.S(0), Sub: r.S(1), Image: r.S(2), File: r.S(3)), ("$id", id)).FirstOrDefault();
+            return row.File is { } file && File.Exists(file) ? row : throw new KeyNotFoundException("Recording not found.");
         };
     }
 

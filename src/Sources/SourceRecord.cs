@@ -4,7 +4,7 @@ internal sealed class SourceRecord
 {
     public long Id;
     public string Name = "";
-    public string Kind = "";        // SourceKind.M3u | SourceKind.Xtream | SourceKind.Stalker
+    public string Kind = "";        // "m3u" | "xtream" | "stalker"
     public string Url = "";         // server base URL, or the M3U playlist URL
     public string? Username;
     public string? Password;

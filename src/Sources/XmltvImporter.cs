@@ -69,7 +69,7 @@ static partial class XmltvImporter
 
 		var displayNames = new Dictionary<string, string>(StringComparer.Ordinal);
 		long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-		var ended = new Dictionary<string, long>(StringComparer.Ordinal);
+		var catchupWindows = new Dictionary<string, long>(StringComparer.Ordinal);
 		var cleaned = new Dictionary<long, long>();
 		bool matched = false;
 		int channels = 0, programs = 0, matchedByName = 0, elements = 0;
@@ -116,14 +116,14 @@ static partial class XmltvImporter
 						// matching while the first one is stored.
 						if (sub.Name == "display-name")
 						{
-							string non = ReadText(sub);
-							name ??= Json.Clean(non);
+							string displayName = ReadText(sub);
+							name ??= Json.Clean(displayName);
 							// Names of a channel without an id can't be linked to anything.
 							if (id.Length > 0)
 							{
-								string lower = Normalize(non);
-								if (lower.Length > 0)
-									displayNames.TryAdd(lower, id);
+								string normalized = Normalize(displayName);
+								if (normalized.Length > 0)
+									displayNames.TryAdd(normalized, id);
 							}
 						}
 						else
@@ -146,7 +146,7 @@ static partial class XmltvImporter
 					// Every channel tag precedes the first programme in the format this is
 					// defined in, so the name match sees all of its display names first.
 					matchedByName += MatchByName(c, displayNames, wanted);
-					ended = CatchupWindows(c, from, now);
+					catchupWindows = CatchupWindows(c, from, now);
 					matched = true;
 				}
 
@@ -154,10 +154,10 @@ static partial class XmltvImporter
 				long? start = ParseTime(reader.GetAttribute("start"), shiftMinutes);
 				long? stop = ParseTime(reader.GetAttribute("stop"), shiftMinutes);
 				bool keep = wanted.Contains(cid) && start is { } a && stop is { } b
-					&& b > a && b > ended.GetValueOrDefault(cid, from) && a < to;
+					&& b > a && b > catchupWindows.GetValueOrDefault(cid, from) && a < to;
 				if (!keep) { reader.Skip(); continue; }
 
-				string? title = null, sub2 = null, desc = null, cat = null, epNum = null, ens = null, icon2 = null;
+				string? title = null, subtitle = null, desc = null, cat = null, epNum = null, xmltvNs = null, icon = null;
 				using (XmlReader sub = reader.ReadSubtree())
 				{
 					sub.Read(); sub.Read();
@@ -172,7 +172,7 @@ static partial class XmltvImporter
 								else sub.Skip();
 								break;
 							case "sub-title":
-								if (sub2 == null) sub2 = Json.Clean(ReadText(sub));
+								if (subtitle == null) subtitle = Json.Clean(ReadText(sub));
 								else sub.Skip();
 								break;
 							case "desc":
@@ -188,11 +188,11 @@ static partial class XmltvImporter
 								string sys = sub.GetAttribute("system")!;
 								string val = ReadText(sub);
 								if (sys == "onscreen") { if (epNum == null) epNum = Json.Clean(val); }
-								else if (sys == "xmltv_ns") { if (ens == null) ens = Json.Clean(val); }
+								else if (sys == "xmltv_ns") { if (xmltvNs == null) xmltvNs = Json.Clean(val); }
 								break;
 							}
 							case "icon":
-								if (icon2 == null) icon2 = Json.Clean(sub.GetAttribute("src"));
+								if (icon == null) icon = Json.Clean(sub.GetAttribute("src"));
 								sub.Skip();
 								break;
 							default: sub.Skip(); break;
@@ -210,9 +210,9 @@ static partial class XmltvImporter
 				{
 					deleteWindow.Parameters["$c"].Value = epgId;
 					deleteWindow.Parameters["$before"].Value = seen ? cleanedBefore : long.MaxValue;
-					deleteWindow.Parameters["$after"].Value = ended.ContainsKey(cid) ? start!.Value : long.MinValue;
+					deleteWindow.Parameters["$after"].Value = catchupWindows.ContainsKey(cid) ? start!.Value : long.MinValue;
 					deleteWindow.ExecuteNonQuery();
-					cleaned[epgId] = ended.ContainsKey(cid) ? start!.Value : long.MinValue;
+					cleaned[epgId] = catchupWindows.ContainsKey(cid) ? start!.Value : long.MinValue;
 				}
 
 				insertProgramme.Parameters["$c"].Value = epgId;
@@ -220,11 +220,11 @@ static partial class XmltvImporter
 				insertProgramme.Parameters["$e"].Value = stop!.Value;
 				// `title` is NOT NULL; a programme without one still gets a row.
 				insertProgramme.Parameters["$t"].Value = title ?? "(untitled)";
-				insertProgramme.Parameters["$st"].Value = (object?)sub2 ?? DBNull.Value;
+				insertProgramme.Parameters["$st"].Value = (object?)subtitle ?? DBNull.Value;
 				insertProgramme.Parameters["$d"].Value = (object?)desc ?? DBNull.Value;
 				insertProgramme.Parameters["$cat"].Value = (object?)cat ?? DBNull.Value;
-				insertProgramme.Parameters["$ep"].Value = (object?)(epNum ?? EpisodeFromXmltvNs(ens)) ?? DBNull.Value;
-				insertProgramme.Parameters["$i"].Value = (object?)icon2 ?? DBNull.Value;
+				insertProgramme.Parameters["$ep"].Value = (object?)(epNum ?? EpisodeFromXmltvNs(xmltvNs)) ?? DBNull.Value;
+				insertProgramme.Parameters["$i"].Value = (object?)icon ?? DBNull.Value;
 				insertProgramme.ExecuteNonQuery();
 				if (++programs % 20000 == 0)
 				{
