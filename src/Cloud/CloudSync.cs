@@ -251,7 +251,7 @@ internal sealed partial class CloudSync : IDisposable
                 var (status, head) = await AuthedAsync(HttpMethod.Get,
                     "/rest/v1/playpal_sync?select=rev", null, CancellationToken.None);
                 if (status >= 400) throw new OfflineException($"The TvPal cloud answered HTTP {status}.");
-                var rev = (long?)(Num((head as JsonArray)?.FirstOrDefault()?["rev"])) ?? 0;
+                var rev = (long?)Num((head as JsonArray)?.FirstOrDefault()?["rev"]) ?? 0;
                 lock (_lock) elsewhere = _account != null && rev != _account.Rev;
             }
             if (here || elsewhere) await SyncCoreAsync(false, CancellationToken.None);
@@ -283,7 +283,7 @@ internal sealed partial class CloudSync : IDisposable
     JsonObject Snapshot(out Dictionary<string, long> ids)
     {
         var settings = JsonSerializer.SerializeToNode(_settings.Current, Json.Web)!.AsObject();
-        foreach (var clear in DeviceOnly) settings.Remove(clear);
+        foreach (var key in DeviceOnly) settings.Remove(key);
 
         var playlists = new JsonObject();
         ids = new Dictionary<string, long>();
@@ -328,7 +328,7 @@ internal sealed partial class CloudSync : IDisposable
                 hidden[kind + ":" + extId] = 1;
 
             var hist = new JsonObject();
-            foreach (var (kind, extId, title, image, parent, pos, duration, wat) in Query(conn,
+            foreach (var (kind, extId, title, image, parent, pos, duration, watchedAt) in Query(conn,
                 "SELECT kind, ext_id, title, image, parent_ext_id, position, duration, watched_at FROM history WHERE source_id = $s",
                 r => (r.GetString(0), r.GetString(1), S(r, 2), S(r, 3), S(r, 4), D(r, 5), D(r, 6), L(r, 7)),
                 ("$s", src.Id)))
@@ -339,7 +339,7 @@ internal sealed partial class CloudSync : IDisposable
                 Put(entry, "p", parent);
                 entry["pos"] = Math.Round(pos, 1);
                 entry["dur"] = Math.Round(duration);
-                entry["at"] = wat;
+                entry["at"] = watchedAt;
                 hist[kind + ":" + extId] = entry;
             }
 
@@ -427,22 +427,22 @@ internal sealed partial class CloudSync : IDisposable
         var m = new JsonObject();
         foreach (var key in Keys(b, l, r))
         {
-            JsonNode? base0 = b[key];
-            JsonNode? local0 = l[key];
-            JsonNode? cloud0 = r[key];
+            JsonNode? inBase = b[key];
+            JsonNode? inLocal = l[key];
+            JsonNode? inCloud = r[key];
 
             JsonNode? winner;
-            if (Eq(local0, cloud0)) winner = local0; // both agree, or both deleted
-            else if (Eq(local0, base0)) winner = cloud0; // only the cloud changed it
-            else if (Eq(cloud0, base0)) winner = local0; // only this PC changed it
-            else if (local0 == null) winner = cloud0; // deleted here, changed there
-            else if (cloud0 == null) winner = local0; // changed here, deleted there
+            if (Eq(inLocal, inCloud)) winner = inLocal; // both agree, or both deleted
+            else if (Eq(inLocal, inBase)) winner = inCloud; // only the cloud changed it
+            else if (Eq(inCloud, inBase)) winner = inLocal; // only this PC changed it
+            else if (inLocal == null) winner = inCloud; // deleted here, changed there
+            else if (inCloud == null) winner = inLocal; // changed here, deleted there
             else
             {
                 // Both sides changed the same item: the newer timestamp wins; on a tie, this PC's
                 // copy (the cloud's on a first sync).
-                double tl = Num((local0 as JsonObject)?["at"]) ?? 0, tr = Num((cloud0 as JsonObject)?["at"]) ?? 0;
-                winner = tl != tr ? (tl > tr ? local0 : cloud0) : (first ? cloud0 : local0);
+                double tl = Num((inLocal as JsonObject)?["at"]) ?? 0, tr = Num((inCloud as JsonObject)?["at"]) ?? 0;
+                winner = tl != tr ? (tl > tr ? inLocal : inCloud) : (first ? inCloud : inLocal);
             }
             if (winner != null)
                 m[key] = winner.DeepClone();
@@ -461,15 +461,15 @@ internal sealed partial class CloudSync : IDisposable
         var m = new JsonObject();
         foreach (var key in Keys(b, l, r))
         {
-            JsonNode? base0 = b[key];
-            JsonNode? local0 = l[key];
-            JsonNode? cloud0 = r[key];
+            JsonNode? inBase = b[key];
+            JsonNode? inLocal = l[key];
+            JsonNode? inCloud = r[key];
             JsonNode? winner;
-            if (local0 == null) winner = cloud0 ?? base0; // missing here: the cloud's, else the base's
-            else if (Eq(local0, cloud0)) winner = local0; // both sides already agree
-            else if (Eq(local0, base0)) winner = cloud0 ?? local0; // only the cloud changed
-            else if (Eq(cloud0, base0)) winner = local0; // only this PC did
-            else winner = first && cloud0 != null && !IsBlank(cloud0) ? cloud0 : local0; // both did
+            if (inLocal == null) winner = inCloud ?? inBase; // missing here: the cloud's, else the base's
+            else if (Eq(inLocal, inCloud)) winner = inLocal; // both sides already agree
+            else if (Eq(inLocal, inBase)) winner = inCloud ?? inLocal; // only the cloud changed
+            else if (Eq(inCloud, inBase)) winner = inLocal; // only this PC did
+            else winner = first && inCloud != null && !IsBlank(inCloud) ? inCloud : inLocal; // both did
             if (winner != null) m[key] = winner.DeepClone();
         }
         return m;
@@ -484,10 +484,10 @@ internal sealed partial class CloudSync : IDisposable
         var refresh = false;
 
         // Settings: only the keys this PC has, and only where the merge changed them.
-        var local0 = Obj(local, "settings");
+        var localSettings = Obj(local, "settings");
         var changed = new JsonObject();
         foreach (var (key, value) in Obj(merged, "settings"))
-            if (local0.ContainsKey(key) && !Eq(local0[key], value)) changed[key] = value?.DeepClone();
+            if (localSettings.ContainsKey(key) && !Eq(localSettings[key], value)) changed[key] = value?.DeepClone();
         if (changed.Count > 0)
         {
             try
@@ -500,36 +500,36 @@ internal sealed partial class CloudSync : IDisposable
         }
 
         // Playlists the merge dropped are deleted here.
-        var localMap = Obj(local, "playlists");
-        var merged0 = Obj(merged, "playlists");
-        foreach (var localKey in localMap)
+        var localPlaylists = Obj(local, "playlists");
+        var mergedPlaylists = Obj(merged, "playlists");
+        foreach (var kv in localPlaylists)
         {
-            if (merged0.ContainsKey(localKey.Key) || !ids.TryGetValue(localKey.Key, out var sourceId)) continue;
+            if (mergedPlaylists.ContainsKey(kv.Key) || !ids.TryGetValue(kv.Key, out var sourceId)) continue;
             _sources.Delete(sourceId, false);
             refresh = true;
         }
 
-        foreach (var mergedKey in merged0)
+        foreach (var kv in mergedPlaylists)
         {
-            if (mergedKey.Value is not JsonObject profile) continue;
-            var cloud = localMap[mergedKey.Key] as JsonObject;
+            if (kv.Value is not JsonObject profile) continue;
+            var localPlaylist = localPlaylists[kv.Key] as JsonObject;
             long sourceId;
             try
             {
-                if (cloud == null)
+                if (localPlaylist == null)
                 {
-                    var login = ToLogin(Obj(profile, "login")!);
+                    var login = ToLogin(Obj(profile, "login"));
                     if (login == null) continue;
                     sourceId = _sources.AddFromCloud(login);
                     refresh = true;
                 }
                 else
                 {
-                    sourceId = ids[mergedKey.Key];
-                    if (!Eq(cloud["login"], profile["login"]))
+                    sourceId = ids[kv.Key];
+                    if (!Eq(localPlaylist["login"], profile["login"]))
                     {
                         // Login differs from this PC, so apply the merge's own copy of it.
-                        var login = ToLogin(Obj(profile, "login")!);
+                        var login = ToLogin(Obj(profile, "login"));
                         if (login != null)
                         {
                             _sources.UpdateFromCloud(sourceId, login);
@@ -539,21 +539,21 @@ internal sealed partial class CloudSync : IDisposable
                 }
             }
             catch (SourceException ex) { Log.Warn("A playlist from the cloud was not added: " + ex.Message); continue; }
-            refresh |= ApplyItems(sourceId, cloud, profile);
+            refresh |= ApplyItems(sourceId, localPlaylist, profile);
         }
 
         if (refresh) _sources.NotifyChanged();
     }
 
-    bool ApplyItems(long id, JsonObject? c, JsonObject m)
+    bool ApplyItems(long id, JsonObject? local, JsonObject m)
     {
         var changed = false;
         using (var conn = _db.Open())
         using (var tx = new SqlTx(conn))
         {
-            var bfav = Obj(c, "fav");
+            var lfav = Obj(local, "fav");
             var mfav = Obj(m, "fav");
-            foreach (var kv in bfav)
+            foreach (var kv in lfav)
             {
                 if (mfav.ContainsKey(kv.Key)) continue;
                 var key = Split(kv.Key, ':');
@@ -561,7 +561,7 @@ internal sealed partial class CloudSync : IDisposable
             }
             foreach (var kv in mfav)
             {
-                if (Eq(bfav[kv.Key], kv.Value)) continue;
+                if (Eq(lfav[kv.Key], kv.Value)) continue;
                 var key = Split(kv.Key, ':');
                 if (key == null) continue;
                 changed |= Exec(conn, "INSERT INTO favorites (kind, source_id, ext_id, sort, added_at) VALUES ($k, $s, $e, $o, $a) ON CONFLICT(kind, source_id, ext_id) DO UPDATE SET sort = excluded.sort, added_at = excluded.added_at",
@@ -570,9 +570,9 @@ internal sealed partial class CloudSync : IDisposable
                     ("$a", (long)(Num((kv.Value as JsonObject)?["at"]) ?? Now))) > 0;
             }
 
-            var bhidden = Obj(c, "hidden");
+            var lhidden = Obj(local, "hidden");
             var mhidden = Obj(m, "hidden");
-            foreach (var kv in bhidden)
+            foreach (var kv in lhidden)
             {
                 if (mhidden.ContainsKey(kv.Key)) continue;
                 var hidKey = Split(kv.Key, ':');
@@ -580,15 +580,15 @@ internal sealed partial class CloudSync : IDisposable
             }
             foreach (var kv in mhidden)
             {
-                if (bhidden.ContainsKey(kv.Key)) continue;
+                if (lhidden.ContainsKey(kv.Key)) continue;
                 var hidKey = Split(kv.Key, ':');
                 if (hidKey != null) changed |= Exec(conn, "INSERT OR IGNORE INTO hidden_categories (source_id, kind, ext_id) VALUES ($s, $k, $e)", ("$s", id), ("$k", hidKey.Value.kind), ("$e", hidKey.Value.id)) > 0;
             }
 
-            var bhist = Obj(c, "hist");
+            var lhist = Obj(local, "hist");
             var mhist = Obj(m, "hist");
             var any = false;
-            foreach (var kv in bhist)
+            foreach (var kv in lhist)
             {
                 if (mhist.ContainsKey(kv.Key)) continue;
                 var key = Split(kv.Key, ':');
@@ -596,7 +596,7 @@ internal sealed partial class CloudSync : IDisposable
             }
             foreach (var kv in mhist)
             {
-                if (Eq(bhist[kv.Key], kv.Value)) continue;
+                if (Eq(lhist[kv.Key], kv.Value)) continue;
                 var key = Split(kv.Key, ':');
                 if (key == null) continue;
                 any |= Exec(conn, "INSERT INTO history (kind, source_id, ext_id, title, image, parent_ext_id, position, duration, watched_at) VALUES ($k, $s, $e, $t, $i, $p, $pos, $dur, $at) ON CONFLICT(kind, source_id, ext_id) DO UPDATE SET title = excluded.title, image = excluded.image, parent_ext_id = excluded.parent_ext_id, position = excluded.position, duration = excluded.duration, watched_at = excluded.watched_at",
@@ -612,25 +612,25 @@ internal sealed partial class CloudSync : IDisposable
                 changed = true;
             }
 
-            var bre = Obj(c, "rem");
-            var mre = Obj(m, "rem");
-            foreach (var kv in bre)
+            var lrem = Obj(local, "rem");
+            var mrem = Obj(m, "rem");
+            foreach (var kv in lrem)
             {
-                if (mre.ContainsKey(kv.Key)) continue;
+                if (mrem.ContainsKey(kv.Key)) continue;
                 var key = Split(kv.Key, '|', last: true);
-                if (key != null && long.TryParse(key.Value.id, NumberStyles.Integer, CultureInfo.InvariantCulture, out var at0))
+                if (key != null && long.TryParse(key.Value.id, NumberStyles.Integer, CultureInfo.InvariantCulture, out var start))
                 {
-                    changed |= Exec(conn, "DELETE FROM reminders WHERE source_id = $s AND channel_ext = $e AND start = $st", ("$s", id), ("$e", key.Value.kind), ("$st", at0)) > 0;
+                    changed |= Exec(conn, "DELETE FROM reminders WHERE source_id = $s AND channel_ext = $e AND start = $st", ("$s", id), ("$e", key.Value.kind), ("$st", start)) > 0;
                 }
             }
-            foreach (var kv in mre)
+            foreach (var kv in mrem)
             {
-                if (Eq(bre[kv.Key], kv.Value)) continue;
+                if (Eq(lrem[kv.Key], kv.Value)) continue;
                 var key = Split(kv.Key, '|', last: true);
-                if (key == null || !long.TryParse(key.Value.id, NumberStyles.Integer, CultureInfo.InvariantCulture, out var at0)) continue;
+                if (key == null || !long.TryParse(key.Value.id, NumberStyles.Integer, CultureInfo.InvariantCulture, out var start)) continue;
                 changed |= Exec(conn, "INSERT INTO reminders (source_id, channel_ext, start, stop, title, created_at) VALUES ($s, $e, $st, $sp, $t, $at) ON CONFLICT(source_id, channel_ext, start) DO UPDATE SET stop = excluded.stop, title = excluded.title",
-                    ("$s", id), ("$e", key.Value.kind), ("$st", at0),
-                    ("$sp", (long)(Num((kv.Value as JsonObject)?["stop"]) ?? at0)),
+                    ("$s", id), ("$e", key.Value.kind), ("$st", start),
+                    ("$sp", (long)(Num((kv.Value as JsonObject)?["stop"]) ?? start)),
                     ("$t", Str((kv.Value as JsonObject)?["t"]) ?? ""),
                     ("$at", (long)(Num((kv.Value as JsonObject)?["at"]) ?? Now))) > 0;
             }
@@ -639,9 +639,9 @@ internal sealed partial class CloudSync : IDisposable
         }
 
         // Audio delays: when the merged set differs from this PC's, it replaces it whole.
-        var cdelay = Obj(c, "delay");
+        var ldelay = Obj(local, "delay");
         var mdelay = Obj(m, "delay");
-        if (!Eq(cdelay, mdelay))
+        if (!Eq(ldelay, mdelay))
         {
             _catalog.SetAudioDelaysOf(id, mdelay
                 .Where(kv => kv.Value != null)
@@ -1033,7 +1033,7 @@ internal sealed partial class CloudSync : IDisposable
     /// Signs in (or creates the account first) and syncs for the first time. A cloud copy this
     /// password can't open is started over from this PC with <c>Fresh</c>.
     /// </summary>
-    public async Task SignInAsync(NorviRia.Api.CloudInput input, CancellationToken ct)
+    public async Task SignInAsync(CloudInput input, CancellationToken ct)
     {
         if (_config == null) throw new SourceException(NotSetUp);
         var create = input.Create == true;

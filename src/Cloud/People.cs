@@ -135,7 +135,7 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
         {
             setUp = true,
             locked = false,
-            people = (JsonNode?)list["people"]?.DeepClone() ?? new JsonArray(),
+            people = list["people"]?.DeepClone() ?? new JsonArray(),
             presets = keys.Presets.Select(PresetDto).ToList(),
             playlists,
         };
@@ -324,7 +324,7 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
             return (JsonNode.Parse(raw) as JsonArray)?.OfType<JsonObject>()
                 .Select(o => (JsonObject)o.DeepClone()).ToList() ?? new();
         }
-        catch (Exception e) when (e is CryptographicException or FormatException or System.Text.Json.JsonException)
+        catch (Exception e) when (e is CryptographicException or FormatException or JsonException)
         {
             Log.Warn("The People presets could not be opened: " + e.Message);
             return new();
@@ -333,10 +333,10 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
 
     private async Task SavePresetsAsync(Keys keys, List<JsonObject> presets, CancellationToken ct)
     {
-        var array = new JsonArray([.. presets.Select(p => (JsonNode)p.DeepClone())]);
-        var sealed_ = B64(CloudSync.Seal(MasterKey(keys.Master),
+        var array = new JsonArray([.. presets.Select(p => p.DeepClone())]);
+        var sealedPresets = B64(CloudSync.Seal(MasterKey(keys.Master),
             Encoding.UTF8.GetBytes(array.ToJsonString()), PresetsAad));
-        await CallAsync("presets", new JsonObject { ["presets"] = sealed_ }, ct);
+        await CallAsync("presets", new JsonObject { ["presets"] = sealedPresets }, ct);
         keys.Presets = presets;
     }
 
@@ -384,9 +384,9 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
         var settings = JsonSerializer.SerializeToNode(_settings.Current, Json.Web)!.AsObject();
         foreach (var k in Personal.Concat(CloudSync.DeviceOnly)) settings.Remove(k);
         var hidden = new JsonObject();
-        var names = new JsonObject();
-        var first = new JsonObject();
-        var fromNames = new JsonObject();
+        var groupNames = new JsonObject();
+        var fav = new JsonObject();
+        var favNames = new JsonObject();
         using var conn = _db.Open();
         foreach (var r in conn.Query("SELECT hc.kind, hc.ext_id, cat.name FROM hidden_categories hc " +
             "LEFT JOIN categories cat ON cat.source_id = hc.source_id AND cat.kind = hc.kind AND cat.ext_id = hc.ext_id " +
@@ -394,7 +394,7 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
             ("$s", source.Id)))
         {
             hidden[r.Item1 + ":" + r.Item2] = 1;
-            if (r.Item3 is not null) names[r.Item1 + ":" + r.Item2] = r.Item3;
+            if (r.Item3 is not null) groupNames[r.Item1 + ":" + r.Item2] = r.Item3;
         }
         foreach (var r in conn.Query("SELECT f.kind, f.ext_id, f.sort, " +
             "COALESCE(ch.name, m.name, se.name) FROM favorites f " +
@@ -404,16 +404,16 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
             "WHERE f.source_id = $s ORDER BY f.sort, f.added_at",
             r => (r.GetString(0), r.GetString(1), r.L(2), r.S(3)), ("$s", source.Id)))
         {
-            first[r.Item1 + ":" + r.Item2] = new JsonObject { ["sort"] = r.Item3 };
-            if (r.Item4 is not null) fromNames[r.Item1 + ":" + r.Item2] = r.Item4;
+            fav[r.Item1 + ":" + r.Item2] = new JsonObject { ["sort"] = r.Item3 };
+            if (r.Item4 is not null) favNames[r.Item1 + ":" + r.Item2] = r.Item4;
         }
         // Group order and pins are keyed by the playlist's account, so only this one's
         // travel, without the account part.
         var key = SourceManager.AccountKey(source.Kind, source.Url,
             source.Kind is "xtream" or "stalker" ? source.Username : null);
         var order = new JsonObject();
-        if (_settings.Current.GroupOrder.TryGetValue(key, out var grouped))
-            foreach (var (part, ids) in grouped)
+        if (_settings.Current.GroupOrder.TryGetValue(key, out var groupOrder))
+            foreach (var (part, ids) in groupOrder)
                 order[part] = new JsonArray([.. ids.Select(id => (JsonNode)id)]);
         var pins = new JsonArray([.. _settings.Current.PinnedKeys
             .Where(k => k.StartsWith(key + ":", StringComparison.Ordinal))
@@ -422,7 +422,7 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
         {
             var groupName = conn.Scalar<string>("SELECT name FROM categories WHERE source_id = $s AND kind = 'live' AND ext_id = $e",
                 ("$s", source.Id), ("$e", id));
-            if (groupName is not null) names["live:" + id] = groupName;
+            if (groupName is not null) groupNames["live:" + id] = groupName;
         }
         return new JsonObject
         {
@@ -431,11 +431,11 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
             ["from"] = new JsonObject { ["name"] = source.Name, ["server"] = ServerOf(source.Url) },
             ["settings"] = settings,
             ["hidden"] = hidden,
-            ["fav"] = first,
+            ["fav"] = fav,
             ["order"] = order,
             ["pins"] = pins,
-            ["groupNames"] = names,
-            ["favNames"] = fromNames,
+            ["groupNames"] = groupNames,
+            ["favNames"] = favNames,
         };
     }
 
@@ -470,21 +470,21 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
     {
         // The preset's hidden groups and favourites replace the playlist's own.
         entry["hidden"] = Obj(preset, "hidden").DeepClone();
-        var first = new JsonObject();
+        var fav = new JsonObject();
         var now = Now;
         foreach (var (k, node) in Obj(preset, "fav"))
-            first[k] = new JsonObject { ["sort"] = Num(node?["sort"]) ?? 0, ["at"] = now };
-        entry["fav"] = first;
+            fav[k] = new JsonObject { ["sort"] = Num(node?["sort"]) ?? 0, ["at"] = now };
+        entry["fav"] = fav;
         var settings = Obj(doc, "settings");
-        var grouped = Obj(settings, "groupOrder");
-        if (Obj(preset, "order").Count > 0) grouped[key] = Obj(preset, "order").DeepClone();
-        else grouped.Remove(key);
-        settings["groupOrder"] = grouped;
+        var groupOrder = Obj(settings, "groupOrder");
+        if (Obj(preset, "order").Count > 0) groupOrder[key] = Obj(preset, "order").DeepClone();
+        else groupOrder.Remove(key);
+        settings["groupOrder"] = groupOrder;
         var pins = new JsonArray();
         foreach (var n in settings["pinnedKeys"] as JsonArray ?? new JsonArray())
             if (Str(n) is { } k && !k.StartsWith(key + ":", StringComparison.Ordinal)) pins.Add(k);
         foreach (var n in preset["pins"] as JsonArray ?? new JsonArray())
-            if (Str(n) is { Length: > 0 } id && pins.Count < 48) pins.Add(key + ":" + id);
+            if (Str(n) is { Length: > 0 } id && pins.Count < Pins.MaxKeys) pins.Add(key + ":" + id);
         settings["pinnedKeys"] = pins;
         doc["settings"] = settings;
     }
@@ -561,16 +561,16 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
 
     private async Task<Opened> OpenAsync(string id, Keys keys, CancellationToken ct)
     {
-        var rows = await CallAsync("get", new JsonObject { ["id"] = id }, ct);
+        var info = await CallAsync("get", new JsonObject { ["id"] = id }, ct);
         var opened = new Opened
         {
-            Info = rows,
-            Rev = Num(rows["rev"]) is { } rev ? (long)rev : 0,
-            Kdf = rows["kdf"] as JsonObject,
+            Info = info,
+            Rev = Num(info["rev"]) is { } rev ? (long)rev : 0,
+            Kdf = info["kdf"] as JsonObject,
         };
-        var cipher = Str(rows["data"]);
-        rows.Remove("kdf");
-        rows.Remove("data");
+        var cipher = Str(info["data"]);
+        info.Remove("kdf");
+        info.Remove("data");
         if (opened.Kdf is null || cipher is null) return opened;
         opened.DataKey = Unescrow(opened.Kdf["admin"], keys);
         if (opened.DataKey is null) return opened;
@@ -579,7 +579,7 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
             opened.Doc = JsonNode.Parse(CloudSync.Open(opened.DataKey,
                 Convert.FromBase64String(cipher), CloudSync.DataAad))?.AsObject();
         }
-        catch (Exception e) when (e is CryptographicException or FormatException or System.Text.Json.JsonException)
+        catch (Exception e) when (e is CryptographicException or FormatException or JsonException)
         {
             // A different key or a truncated file: show the account without its data
             // rather than failing on every open.
@@ -612,7 +612,7 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
                     kind,
                     host = kind == "m3u" ? ServerOf(Str(login["url"])) : Str(login["url"]),
                     username = Str(login["username"]),
-                    enabled = login["enabled"] is not JsonValue v || v.GetValueKind() != System.Text.Json.JsonValueKind.False,
+                    enabled = login["enabled"] is not JsonValue v || v.GetValueKind() != JsonValueKind.False,
                     sort = Num(login["sort"]) ?? 0,
                     hidden = new { live = CountOf("hidden", "live"), movie = CountOf("hidden", "movie"), series = CountOf("hidden", "series") },
                     favourites = new { live = CountOf("fav", "live"), movie = CountOf("fav", "movie"), series = CountOf("fav", "series") },
@@ -684,12 +684,12 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
     {
         var name = e.Name?.Trim();
         var patch = new JsonObject();
-        if (e.Settings is { ValueKind: System.Text.Json.JsonValueKind.Object } raw)
+        if (e.Settings is { ValueKind: JsonValueKind.Object } raw)
             foreach (var p in raw.EnumerateObject())
             {
                 if (!Editable.Contains(p.Name)) throw new SourceException(p.Name + " can't be changed here.");
-                if (p.Value.ValueKind is not (System.Text.Json.JsonValueKind.True or System.Text.Json.JsonValueKind.False
-                    or System.Text.Json.JsonValueKind.Number or System.Text.Json.JsonValueKind.String))
+                if (p.Value.ValueKind is not (JsonValueKind.True or JsonValueKind.False
+                    or JsonValueKind.Number or JsonValueKind.String))
                     throw new SourceException(p.Name + " needs a plain value.");
                 patch[p.Name] = JsonNode.Parse(p.Value.GetRawText());
             }
@@ -752,7 +752,7 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
                 string.IsNullOrWhiteSpace(input.Name) ? Str(login["name"]) : input.Name), (int)(Num(login["sort"]) ?? 1));
             foreach (var k in new[] { "epgUrl", "epgShift", "userAgent", "output", "enabled" })
                 if (login[k] is { } node) Obj(fresh, "login")[k] = node.DeepClone();
-            entry["login"] = ((JsonObject)fresh["login"]!).DeepClone();
+            entry["login"] = fresh["login"]!.DeepClone();
             if (newKey == key) return;
             if (playlists.ContainsKey(newKey)) throw new SourceException("They have that login already.");
             playlists.Remove(key);
@@ -760,10 +760,10 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
             // The account id is built from the login, so the group order and pins that
             // pointed at the old one are carried to the new one rather than orphaned.
             var settings = Obj(doc, "settings");
-            var ordered = Obj(settings, "groupOrder");
-            if (ordered[key] is JsonObject parts) { ordered.Remove(key); ordered[newKey] = parts; settings["groupOrder"] = ordered; }
-            if (settings["pinnedKeys"] is JsonArray pin)
-                settings["pinnedKeys"] = new JsonArray([.. pin.Select(n => Str(n) is { } k && k.StartsWith(key + ":", StringComparison.Ordinal) ? (JsonNode)(newKey + k[key.Length..]) : n?.DeepClone())]);
+            var groupOrder = Obj(settings, "groupOrder");
+            if (groupOrder[key] is JsonObject parts) { groupOrder.Remove(key); groupOrder[newKey] = parts; settings["groupOrder"] = groupOrder; }
+            if (settings["pinnedKeys"] is JsonArray pins)
+                settings["pinnedKeys"] = new JsonArray([.. pins.Select(n => Str(n) is { } k && k.StartsWith(key + ":", StringComparison.Ordinal) ? (JsonNode)(newKey + k[key.Length..]) : n?.DeepClone())]);
             doc["settings"] = settings;
         }, ct);
     }
@@ -814,12 +814,12 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
             ?? (Str(Obj(opened.Doc, "settings")["userAgent"]) is { Length: > 0 } ua ? ua : _settings.Current.EffectiveUserAgent);
         var client = new XtreamClient(_http, Str(login["url"]) ?? "",
             Str(login["username"]) ?? "", Str(login["password"]) ?? "", userAgent);
-        using var slow = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        slow.CancelAfter(TimeSpan.FromSeconds(30));
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        timeout.CancelAfter(TimeSpan.FromSeconds(30));
         var rows = new List<(string Id, string Name, bool Hidden)>();
         try
         {
-            await foreach (var node in client.GetArrayAsync(action, slow.Token))
+            await foreach (var node in client.GetArrayAsync(action, timeout.Token))
                 if (Json.Str(node, "category_id") is { } gid)
                     rows.Add((gid, Json.NonEmpty(node, "category_name") ?? "Unnamed", hidden.ContainsKey(kind + ":" + gid)));
         }
@@ -971,11 +971,11 @@ internal sealed class People(CloudSync cloud, Db db, SettingsStore settings, Sou
 
     private static JsonObject Obj(JsonObject? parent, string name) => parent?[name] as JsonObject ?? new();
 
-    private static string? Str(JsonNode? n) => n is JsonValue v && v.GetValueKind() == System.Text.Json.JsonValueKind.String
+    private static string? Str(JsonNode? n) => n is JsonValue v && v.GetValueKind() == JsonValueKind.String
         ? v.GetValue<string>() : null;
 
     private static double? Num(JsonNode? n) =>
-        n is JsonValue v && v.GetValueKind() == System.Text.Json.JsonValueKind.Number &&
+        n is JsonValue v && v.GetValueKind() == JsonValueKind.Number &&
             double.TryParse(v.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null;
 
     private static string B64(byte[] b) => Convert.ToBase64String(b);

@@ -11,7 +11,7 @@ namespace NorviRia.Data;
 /// </summary>
 internal sealed class Pins
 {
-    private const int MaxKeys = 48, MaxGroups = 24;
+    internal const int MaxKeys = 48, MaxGroups = 24;
 
     private readonly Db _db;
     private readonly SettingsStore _settings;

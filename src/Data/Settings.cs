@@ -83,10 +83,10 @@ internal sealed class AppSettings
         string? group = LiveGroup?.Trim();
         LiveGroup = group is { Length: > 0 and <= 24 } ? group : "all";
         PinnedGroups = (PinnedGroups ?? [])
-            .Select(g => g?.Trim() ?? "").Where(g => g.Length > 0).Distinct().Take(24).ToList();
+            .Select(g => g?.Trim() ?? "").Where(g => g.Length > 0).Distinct().Take(Pins.MaxGroups).ToList();
         PinnedKeys = (PinnedKeys ?? [])
             .Select(k => k?.Trim() ?? "").Where(k => k.Length > 2 && k.Length <= 160 && k.Contains(':'))
-            .Distinct().Take(48).ToList();
+            .Distinct().Take(Pins.MaxKeys).ToList();
         HintsSeen = (HintsSeen ?? [])
             .Select(h => h?.Trim() ?? "").Where(h => h.Length > 0 && h.Length <= 40).Distinct().Take(32).ToList();
         string? lang = TranslateTo?.Trim();
