@@ -101,16 +101,16 @@ internal sealed class Catalog
         }
 
         var src = _sources.Get(owner) ?? throw new KeyNotFoundException("Playlist not found.");
-        var factKey = SourceManager.AccountKey(src.Kind, src.Url, src.Kind is "xtream" or "stalker" ? src.Username : null);
+        var accountKey = SourceManager.AccountKey(src.Kind, src.Url, src.Kind is "xtream" or "stalker" ? src.Username : null);
 
         var whole = _settings.Current.GroupOrder
             .ToDictionary(p => p.Key, p => new Dictionary<string, List<string>>(p.Value));
-        if (!whole.TryGetValue(factKey, out var stored))
+        if (!whole.TryGetValue(accountKey, out var stored))
         {
-            whole[factKey] = stored = new Dictionary<string, List<string>>();
+            whole[accountKey] = stored = new Dictionary<string, List<string>>();
         }
         if (ids.Count > 0) { stored[kind] = [.. ids.Distinct()]; } else { stored.Remove(kind); }
-        if (stored.Count == 0) { whole.Remove(factKey); }
+        if (stored.Count == 0) { whole.Remove(accountKey); }
 
         using var doc = JsonDocument.Parse(JsonSerializer.Serialize(new { groupOrder = whole }, Json.Web));
         _settings.Update(doc.RootElement);
@@ -144,7 +144,7 @@ internal sealed class Catalog
         var channelTotal = Sql.Scalar<int>(c, "SELECT COUNT(*) FROM channels ch JOIN sources s ON s.id = ch.source_id AND " + Shown + " " +
             "JOIN categories cat ON cat.id = ch.category_id " +
             "LEFT JOIN hidden_categories hc ON hc.source_id = cat.source_id AND hc.kind = cat.kind AND hc.ext_id = cat.ext_id " +
-            "WHERE hc.ext_id IS NULL AND EXISTS (SELECT 1 FROM epg_channels ge JOIN programs gp ON gp.epg_channel = ge.id WHERE ge.epg_key = ch.epg_key) " + slots + notAdult);
+            "WHERE hc.ext_id IS NULL AND " + HasGuide + " " + slots + notAdult);
         var favourites = Sql.Scalar<int>(c,
             "SELECT COUNT(*) FROM favorites f JOIN channels ch ON ch.source_id = f.source_id AND ch.ext_id = f.ext_id " +
             "JOIN sources s ON s.id = ch.source_id AND " + Shown + " WHERE f.kind = 'live' " + notAdult);
@@ -182,8 +182,8 @@ internal sealed class Catalog
             "recent" => ChannelSelect + "JOIN history h ON h.kind = 'live' AND h.source_id = ch.source_id AND h.ext_id = ch.ext_id " +
                         "WHERE h.kind = 'live' " + notAdult + "ORDER BY h.watched_at DESC LIMIT 50",
             // Everything visible, across every group.
-            "all" => ChannelSelect + VisibleCategory + OrderJoin + "WHERE hc.ext_id IS NULL " + slots + notAdult + "ORDER BY s.sort, s.id, COALESCE(co.pos, 1000000 + cat.sort), ch.sort",
-            "epg" => ChannelSelect + VisibleCategory + OrderJoin + "WHERE hc.ext_id IS NULL AND EXISTS (SELECT 1 FROM epg_channels ge JOIN programs gp ON gp.epg_channel = ge.id WHERE ge.epg_key = ch.epg_key) " + slots + notAdult + "ORDER BY s.sort, s.id, COALESCE(co.pos, 1000000 + cat.sort), ch.sort",
+            "all" => ChannelSelect + VisibleCategory + OrderJoin + "WHERE hc.ext_id IS NULL " + slots + notAdult + "ORDER BY s.sort, s.id, " + GroupRank + ", ch.sort",
+            "epg" => ChannelSelect + VisibleCategory + OrderJoin + "WHERE hc.ext_id IS NULL AND " + HasGuide + " " + slots + notAdult + "ORDER BY s.sort, s.id, " + GroupRank + ", ch.sort",
             _ => ChannelSelect + "WHERE ch.category_id = $cat " + slots + notAdult + "ORDER BY ch.sort",
         };
         long.TryParse(group, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var catId);
@@ -191,8 +191,7 @@ internal sealed class Catalog
         return Sql.Query(c, sql, r =>
         {
             var id = r.GetInt64(0);
-            int num;
-            num = seq != null && seq.TryGetValue(id, out var s) ? s : Sql.I(r, 1);
+            int num = seq != null && seq.TryGetValue(id, out var s) ? s : Sql.I(r, 1);
             return new ChannelDto(id, num, r.GetString(2), Sql.S(r, 3), Sql.I(r, 4), Sql.B(r, 5), Sql.B(r, 6), Sql.LN(r, 7));
         }, ("$cat", catId));
     }
@@ -208,7 +207,7 @@ internal sealed class Catalog
                   "LEFT JOIN hidden_categories hc ON hc.source_id = cat.source_id AND hc.kind = cat.kind AND hc.ext_id = cat.ext_id " +
                   OrderJoin +
                   "WHERE hc.ext_id IS NULL " + SlotFilter + NotAdult("ch.category_id") +
-                  "ORDER BY s.sort, s.id, COALESCE(co.pos, 1000000 + cat.sort), ch.sort";
+                  "ORDER BY s.sort, s.id, " + GroupRank + ", ch.sort";
         var ids = Sql.Query(c, sql, r => r.GetInt64(0));
         var dict = new Dictionary<long, int>(ids.Count);
         for (var i = 0; i < ids.Count; i++) { dict[ids[i]] = i + 1; }
@@ -321,9 +320,9 @@ internal sealed class Catalog
             ("$q", like), ("$prefix", like[1..]), ("$now", now), ("$past", now - 7 * 86400));
 
         // Poster queries run on this connection rather than opening their own.
-        var hidden = "hc.ext_id IS NULL AND m.name LIKE $q ESCAPE '\\' " + NotAdult("m.category_id");
-        var movies = Posters(c, "movies", "movie", hidden, "length(m.name)", 0, 40, ("$q", like)).Items;
-        var series = Posters(c, "series", "series", hidden, "length(m.name)", 0, 40, ("$q", like)).Items;
+        var where = "hc.ext_id IS NULL AND m.name LIKE $q ESCAPE '\\' " + NotAdult("m.category_id");
+        var movies = Posters(c, "movies", "movie", where, "length(m.name)", 0, 40, ("$q", like)).Items;
+        var series = Posters(c, "series", "series", where, "length(m.name)", 0, 40, ("$q", like)).Items;
         return new { channels, programmes, movies, series };
     }
 
@@ -345,12 +344,12 @@ internal sealed class Catalog
             $"GROUP BY cat.id HAVING COUNT(m.id) > 0 ORDER BY s.sort, s.id, {GroupRank}",
             r => new GroupDto(Inv(r.GetInt64(0)), r.GetString(1), Sql.I(r, 3), Sql.B(r, 4), multi ? Sql.S(r, 2) : null), ("$k", kind));
         var notAdult = NotAdult("m.category_id");
-        var distinct = "JOIN sources s ON s.id = m.source_id AND " + Shown + " ";
-        var favourites = Sql.Scalar<int>(c, "SELECT COUNT(*) FROM favorites f JOIN " + table + " m ON m.source_id = f.source_id AND m.ext_id = f.ext_id " + distinct + "WHERE f.kind = $k " + notAdult, ("$k", kind));
+        var shownSources = "JOIN sources s ON s.id = m.source_id AND " + Shown + " ";
+        var favourites = Sql.Scalar<int>(c, "SELECT COUNT(*) FROM favorites f JOIN " + table + " m ON m.source_id = f.source_id AND m.ext_id = f.ext_id " + shownSources + "WHERE f.kind = $k " + notAdult, ("$k", kind));
         var recent = kind == "movie"
-            ? Sql.Scalar<int>(c, "SELECT COUNT(*) FROM history h JOIN movies m ON m.source_id = h.source_id AND m.ext_id = h.ext_id " + distinct +
+            ? Sql.Scalar<int>(c, "SELECT COUNT(*) FROM history h JOIN movies m ON m.source_id = h.source_id AND m.ext_id = h.ext_id " + shownSources +
                 "WHERE h.kind = 'movie' AND h.position > 30 AND (h.duration <= 0 OR h.position < h.duration * 0.95) " + notAdult)
-            : Sql.Scalar<int>(c, "SELECT COUNT(DISTINCT h.source_id || ':' || h.parent_ext_id) FROM history h JOIN series m ON m.source_id = h.source_id AND m.ext_id = h.parent_ext_id " + distinct + "WHERE h.kind = 'episode' " + notAdult);
+            : Sql.Scalar<int>(c, "SELECT COUNT(DISTINCT h.source_id || ':' || h.parent_ext_id) FROM history h JOIN series m ON m.source_id = h.source_id AND m.ext_id = h.parent_ext_id " + shownSources + "WHERE h.kind = 'episode' " + notAdult);
 
         var synthetic = new List<GroupDto>
         {
@@ -654,21 +653,21 @@ internal sealed class Catalog
             }
         }
         var resumeExt = watched.OrderByDescending(kv => kv.Value.Item3).Select(kv => kv.Key).FirstOrDefault();
-        var info2 = doc?.Prop("info");
+        var info = doc?.Prop("info");
         return new
         {
             Id = id,
             row.Name,
-            Poster = row.Poster ?? (info2 is { } i2 && hasProviderInfo ? Json.NonEmpty(i2, "cover") : null),
-            Backdrop = info2 is { } bk && hasProviderInfo ? bk.FirstString("backdrop_path") : null,
-            Plot = (info2 is { } pl && hasProviderInfo ? Json.NonEmpty(pl, "plot") : null) ?? row.Plot,
-            Cast = info2 is { } ca && hasProviderInfo ? Json.NonEmpty(ca, "cast") : null,
-            Director = info2 is { } di && hasProviderInfo ? Json.NonEmpty(di, "director") : null,
-            Genre = (info2 is { } ge && hasProviderInfo ? Json.NonEmpty(ge, "genre") : null) ?? row.Genre,
-            ReleaseDate = info2 is { } rd && hasProviderInfo ? (Json.NonEmpty(rd, "releaseDate") ?? Json.NonEmpty(rd, "release_date")) : null,
+            Poster = row.Poster ?? (info is { } i2 && hasProviderInfo ? Json.NonEmpty(i2, "cover") : null),
+            Backdrop = info is { } bk && hasProviderInfo ? bk.FirstString("backdrop_path") : null,
+            Plot = (info is { } pl && hasProviderInfo ? Json.NonEmpty(pl, "plot") : null) ?? row.Plot,
+            Cast = info is { } ca && hasProviderInfo ? Json.NonEmpty(ca, "cast") : null,
+            Director = info is { } di && hasProviderInfo ? Json.NonEmpty(di, "director") : null,
+            Genre = (info is { } ge && hasProviderInfo ? Json.NonEmpty(ge, "genre") : null) ?? row.Genre,
+            ReleaseDate = info is { } rd && hasProviderInfo ? (Json.NonEmpty(rd, "releaseDate") ?? Json.NonEmpty(rd, "release_date")) : null,
             row.Year,
             Rating = row.Rating,
-            YoutubeTrailer = info2 is { } yt && hasProviderInfo ? Json.NonEmpty(yt, "youtube_trailer") : null,
+            YoutubeTrailer = info is { } yt && hasProviderInfo ? Json.NonEmpty(yt, "youtube_trailer") : null,
             row.Category,
             row.CategoryId,
             Fav = IsFavorite("series", row.SourceId, row.ExtId),

@@ -12,7 +12,7 @@ internal sealed partial class Library(Db db)
     // The history threshold at which a file counts as finished.
     private const string Finished = "duration > 0 AND position >= duration * 0.92";
 
-    private readonly Db adm = db;
+    private readonly Db _db = db;
 
     // watched_at is stored as unix seconds.
     private static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -29,7 +29,7 @@ internal sealed partial class Library(Db db)
             throw new ArgumentException("Unknown state.");
         }
 
-        using var c = adm.Open();
+        using var c = _db.Open();
         if (kind == "series")
         {
             // A series is only ever removed from the history.
@@ -38,19 +38,19 @@ internal sealed partial class Library(Db db)
                 throw new ArgumentException("A series can only be removed from the history.");
             }
 
-            var rows = Sql.Query(c, "SELECT source_id, ext_id FROM series WHERE id = $id", r => (r.GetInt64(0), r.GetString(1)), ("$id", (object)id));
+            var rows = Sql.Query(c, "SELECT source_id, ext_id FROM series WHERE id = $id", r => (r.GetInt64(0), r.GetString(1)), ("$id", id));
             if (rows.Count == 0)
             {
                 return false;
             }
 
-            Sql.Exec(c, "DELETE FROM history WHERE kind = 'episode' AND source_id = $s AND parent_ext_id = $p", ("$s", (object)rows[0].Item1), ("$p", (object)rows[0].Item2));
+            Sql.Exec(c, "DELETE FROM history WHERE kind = 'episode' AND source_id = $s AND parent_ext_id = $p", ("$s", rows[0].Item1), ("$p", rows[0].Item2));
             return true;
         }
 
         if (kind == "movie")
         {
-            var rows = Sql.Query(c, "SELECT source_id, ext_id, name, poster FROM movies WHERE id = $id", r => (r.GetInt64(0), r.GetString(1), r.GetString(2), Sql.S(r, 3)), ("$id", (object)id));
+            var rows = Sql.Query(c, "SELECT source_id, ext_id, name, poster FROM movies WHERE id = $id", r => (r.GetInt64(0), r.GetString(1), r.GetString(2), Sql.S(r, 3)), ("$id", id));
             if (rows.Count == 0)
             {
                 return false;
@@ -62,18 +62,18 @@ internal sealed partial class Library(Db db)
 
         if (kind == "episode")
         {
-            var rows = Sql.Query(c, "SELECT source_id, ext_id, poster FROM series WHERE id = $id", r => (r.GetInt64(0), r.GetString(1), Sql.S(r, 2)), ("$id", (object)id));
+            var rows = Sql.Query(c, "SELECT source_id, ext_id, poster FROM series WHERE id = $id", r => (r.GetInt64(0), r.GetString(1), Sql.S(r, 2)), ("$id", id));
             if (rows.Count == 0)
             {
                 return false;
             }
 
             // In list order, each stamped a second later than the last.
-            var scope = (episodeIds ?? []).Where(e => !string.IsNullOrWhiteSpace(e)).ToList();
+            var ids = (episodeIds ?? []).Where(e => !string.IsNullOrWhiteSpace(e)).ToList();
             using var t = c.BeginTransaction();
-            for (var i = 0; i < scope.Count; i++)
+            for (var i = 0; i < ids.Count; i++)
             {
-                Apply(c, "episode", rows[0].Item1, scope[i], rows[0].Item2, null, rows[0].Item3, state, Now - scope.Count + 1 + i);
+                Apply(c, "episode", rows[0].Item1, ids[i], rows[0].Item2, null, rows[0].Item3, state, Now - ids.Count + 1 + i);
             }
 
             t.Commit();
@@ -98,7 +98,7 @@ internal sealed partial class Library(Db db)
         {
             // A finished row keeps its position but is backdated by 31 days; any other row
             // starts again from the beginning.
-            Sql.Exec(c, "UPDATE history SET position = CASE WHEN duration > 0 AND position >= duration * 0.92 THEN position ELSE 0 END, watched_at = CASE WHEN duration > 0 AND position >= duration * 0.92 THEN watched_at - 2678400 ELSE watched_at END WHERE kind = $k AND source_id = $s AND ext_id = $e", key);
+            Sql.Exec(c, "UPDATE history SET position = CASE WHEN " + Finished + " THEN position ELSE 0 END, watched_at = CASE WHEN " + Finished + " THEN watched_at - 2678400 ELSE watched_at END WHERE kind = $k AND source_id = $s AND ext_id = $e", key);
         }
     }
 
@@ -152,8 +152,8 @@ internal sealed partial class Library(Db db)
     /// </summary>
     public List<VersionDto> Versions(long channelId)
     {
-        using var c = adm.Open();
-        var name = Sql.Scalar<string>(c, "SELECT name FROM channels WHERE id = $id", ("$id", (object)channelId));
+        using var c = _db.Open();
+        var name = Sql.Scalar<string>(c, "SELECT name FROM channels WHERE id = $id", ("$id", channelId));
         if (name is null)
         {
             return [];
@@ -161,6 +161,6 @@ internal sealed partial class Library(Db db)
 
         var key = VersionKey(name);
         var sig = Sql.LikePattern(key.Split(' ').OrderByDescending(w => w.Length).FirstOrDefault() ?? "");
-        return Sql.Query(c, "SELECT ch.id, ch.num, ch.name, ch.logo, ch.catchup_days, f.ext_id IS NOT NULL, EXISTS (SELECT 1 FROM epg_channels ge JOIN programs gp ON gp.epg_channel = ge.id WHERE ge.epg_key = ch.epg_key), ch.category_id, cat.name FROM channels ch JOIN sources s ON s.id = ch.source_id AND " + Sql.Shown("s") + " JOIN categories cat ON cat.id = ch.category_id LEFT JOIN hidden_categories hc ON hc.source_id = cat.source_id AND hc.kind = cat.kind AND hc.ext_id = cat.ext_id LEFT JOIN favorites f ON f.kind = 'live' AND f.source_id = ch.source_id AND f.ext_id = ch.ext_id WHERE (hc.ext_id IS NULL OR ch.id = $id) AND (ch.id = $id OR ch.name LIKE $like ESCAPE '\\') LIMIT 2000", r => new VersionDto(r.GetInt64(0), Sql.I(r, 1), r.GetString(2), Sql.S(r, 3), Sql.I(r, 4), Sql.B(r, 5), Sql.B(r, 6), r.IsDBNull(7) ? null : r.GetInt64(7), QualityOf(r.GetString(2)), Sql.S(r, 8)), ("$id", (object)channelId), ("$like", (object)sig)).Where(v => v.Id == channelId || (key.Length > 0 && VersionKey(v.Name) == key)).OrderByDescending(v => Rank(v.Quality)).ThenBy(v => v.Name, StringComparer.OrdinalIgnoreCase).ToList();
+        return Sql.Query(c, "SELECT ch.id, ch.num, ch.name, ch.logo, ch.catchup_days, f.ext_id IS NOT NULL, EXISTS (SELECT 1 FROM epg_channels ge JOIN programs gp ON gp.epg_channel = ge.id WHERE ge.epg_key = ch.epg_key), ch.category_id, cat.name FROM channels ch JOIN sources s ON s.id = ch.source_id AND " + Sql.Shown("s") + " JOIN categories cat ON cat.id = ch.category_id LEFT JOIN hidden_categories hc ON hc.source_id = cat.source_id AND hc.kind = cat.kind AND hc.ext_id = cat.ext_id LEFT JOIN favorites f ON f.kind = 'live' AND f.source_id = ch.source_id AND f.ext_id = ch.ext_id WHERE (hc.ext_id IS NULL OR ch.id = $id) AND (ch.id = $id OR ch.name LIKE $like ESCAPE '\\') LIMIT 2000", r => new VersionDto(r.GetInt64(0), Sql.I(r, 1), r.GetString(2), Sql.S(r, 3), Sql.I(r, 4), Sql.B(r, 5), Sql.B(r, 6), r.IsDBNull(7) ? null : r.GetInt64(7), QualityOf(r.GetString(2)), Sql.S(r, 8)), ("$id", channelId), ("$like", sig)).Where(v => v.Id == channelId || (key.Length > 0 && VersionKey(v.Name) == key)).OrderByDescending(v => Rank(v.Quality)).ThenBy(v => v.Name, StringComparer.OrdinalIgnoreCase).ToList();
     }
 }

@@ -51,14 +51,14 @@ internal sealed class Pins
     /// </summary>
     private (Dictionary<string, string> KeyOf, Dictionary<string, string> IdOf) Map()
     {
-        var idOfAccount = _sources.List().ToDictionary(s => s.Id,
+        var accountOf = _sources.List().ToDictionary(s => s.Id,
             s => SourceManager.AccountKey(s.Kind, s.Url, s.Kind is "xtream" or "stalker" ? s.Username : null));
         var keyOf = new Dictionary<string, string>();
         var idOf = new Dictionary<string, string>();
         using var c = _db.Open();
         foreach (var (rowid, source, ext) in Sql.Query(c, "SELECT id, source_id, ext_id FROM categories WHERE kind = 'live'", r => (r.GetInt64(0), r.GetInt64(1), r.GetString(2))))
         {
-            if (idOfAccount.TryGetValue(source, out var account))
+            if (accountOf.TryGetValue(source, out var account))
             {
                 var id = rowid.ToString("G", System.Globalization.CultureInfo.InvariantCulture);
                 var key = account + ":" + ext;
@@ -221,13 +221,13 @@ internal sealed class Pins
     {
         try
         {
-            string? base0;
+            string? cloudBase;
             using (var c = _db.Open())
             {
-                base0 = Secrets.Unprotect(Sql.Scalar<string>(c, "SELECT value FROM settings WHERE key = 'cloudBase'"));
+                cloudBase = Secrets.Unprotect(Sql.Scalar<string>(c, "SELECT value FROM settings WHERE key = 'cloudBase'"));
             }
 
-            if (string.IsNullOrEmpty(base0) || JsonNode.Parse(base0)?["settings"]?["pinnedKeys"] is not JsonArray a)
+            if (string.IsNullOrEmpty(cloudBase) || JsonNode.Parse(cloudBase)?["settings"]?["pinnedKeys"] is not JsonArray a)
             {
                 return [];
             }
@@ -243,8 +243,7 @@ internal sealed class Pins
     /// <summary>Writes one list through the settings store as a JSON patch.</summary>
     private void Update(string name, List<string> value)
     {
-        var catalog = JsonSerializer.Serialize(new Dictionary<string, List<string>> { [name] = value });
-        using var doc = JsonDocument.Parse(catalog);
+        using var doc = JsonDocument.Parse(JsonSerializer.Serialize(new Dictionary<string, List<string>> { [name] = value }));
         _settings.Update(doc.RootElement);
     }
 }

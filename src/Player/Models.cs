@@ -2,20 +2,20 @@ using System.Text.Json.Serialization;
 
 namespace NorviRia.Player;
 
-// 可播放条目：影视条目，或某一集
+// A playable item: a film or series entry, or one episode
 internal sealed record PlayItemDto(
     string Kind,
     long Id,
     [property: JsonPropertyName("episode_id")] string? EpisodeId,
-    string Title,       // 剧名 / 影片名
-    [property: JsonPropertyName("sub_title")] string? Subtitle,    // 集名
+    string Title,       // series or film title
+    [property: JsonPropertyName("sub_title")] string? Subtitle,    // episode title
     string? Image,
     long? Start = null,
     long? End = null,
     int? Num = null
 );
 
-// 音频 / 字幕轨
+// An audio or subtitle track
 internal sealed record TrackDto(
     long Id,
     string Title,
@@ -25,7 +25,7 @@ internal sealed record TrackDto(
     int? Channels
 );
 
-// 播放快照
+// The player's state
 internal sealed class PlayerSnapshot
 {
     public PlayItemDto? Item { get; set; }
@@ -56,7 +56,7 @@ internal sealed class PlayerSnapshot
     public PlayerSnapshot Copy()
     {
         var s = (PlayerSnapshot)MemberwiseClone();
-        // 字段复制不复制内部集合
+        // MemberwiseClone copies fields only, not the lists inside
         s.Audio = Audio.ToList();
         s.Subs = Subs.ToList();
         return s;
