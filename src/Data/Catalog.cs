@@ -94,7 +94,7 @@ internal sealed class Catalog
             {
                 foreach (var id in categoryIds)
                 {
-                    if (!rows.TryGetValue(id, out var ext)) { throw new SourceException("Those groups aren\u0027t all from one playlist."); }
+                    if (!rows.TryGetValue(id, out var ext)) { throw new SourceException("Those groups aren't all from one playlist."); }
                     ids.Add(ext);
                 }
             }
@@ -141,7 +141,7 @@ internal sealed class Catalog
             $"GROUP BY cat.id HAVING COUNT(ch.id) > 0 ORDER BY s.sort, s.id, {GroupRank}", r => new GroupDto(
             Inv(r.GetInt64(0)), r.GetString(1), Sql.I(r, 3), Sql.B(r, 4), multi ? Sql.S(r, 2) : null));
 
-        var channelTotal = Sql.Scalar<int>(c, "SELECT COUNT(*) FROM channels ch JOIN sources s ON s.id = ch.source_id AND " + Shown + " " +
+        var withGuide = Sql.Scalar<int>(c, "SELECT COUNT(*) FROM channels ch JOIN sources s ON s.id = ch.source_id AND " + Shown + " " +
             "JOIN categories cat ON cat.id = ch.category_id " +
             "LEFT JOIN hidden_categories hc ON hc.source_id = cat.source_id AND hc.kind = cat.kind AND hc.ext_id = cat.ext_id " +
             "WHERE hc.ext_id IS NULL AND " + HasGuide + " " + slots + notAdult);
@@ -159,11 +159,11 @@ internal sealed class Catalog
             new("recent", "Recently watched", recent),
             new("all", "All channels", liveTotal),
         };
-        if (channelTotal > 0 && channelTotal < liveTotal)
+        if (withGuide > 0 && withGuide < liveTotal)
         {
             // Only worth a row of its own when it would actually narrow the list - a playlist with no
             // guide at all simply doesn't get one.
-            synthetic.Add(new GroupDto("epg", "With guide", channelTotal));
+            synthetic.Add(new GroupDto("epg", "With guide", withGuide));
         }
         synthetic.AddRange(includeHidden ? groups : groups.Where(g => !g.Hidden));
         return synthetic;
@@ -641,8 +641,8 @@ internal sealed class Catalog
         else
         {
             using var c = _db.Open();
-            using var eq = Sql.Cmd(c, "SELECT ext_id, season, episode, title FROM episodes WHERE series_id = $id ORDER BY season, episode, sort", ("$id", id));
-            using var r = eq.ExecuteReader();
+            using var cmd = Sql.Cmd(c, "SELECT ext_id, season, episode, title FROM episodes WHERE series_id = $id ORDER BY season, episode, sort", ("$id", id));
+            using var r = cmd.ExecuteReader();
             while (r.Read())
             {
                 var eid = r.GetString(0);
